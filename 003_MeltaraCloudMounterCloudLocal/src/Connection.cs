@@ -51,7 +51,7 @@ namespace Meltara.CloudMounter.Cloud.Local
 		public Entry         Move(Entry source, Cloud.Directory destination, string name, IEnumerable<string> uploads, IFileCache fileCache) {
 			// Refuses to move an entry while any of its files is still uploading, since those
 			// uploads refer to the old path.
-			if(source.FilterFilesIn(uploads, '\\').Any())
+			if(source.FilterFilesIn(uploads, Path.DirectorySeparatorChar).Any())
 				throw new Error.Entry.MoveNotAllowed(source);
 
 			var destPath = Path.Combine(destination.Id, name);
@@ -65,7 +65,7 @@ namespace Meltara.CloudMounter.Cloud.Local
 			// The cache keys are rewritten only after the move succeeds, so a failed move leaves
 			// the cache unchanged.
 			var result = MoveImpl();
-			foreach(var each in source.FilterFilesIn(fileCache.Keys, '\\'))
+			foreach(var each in source.FilterFilesIn(fileCache.Keys, Path.DirectorySeparatorChar))
 				fileCache.Moved(each, each.ReplacePrefix(source.Id, destPath));
 			return result;
 		}

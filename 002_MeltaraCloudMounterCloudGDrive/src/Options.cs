@@ -129,6 +129,8 @@ namespace Meltara.CloudMounter.Cloud.GDrive
 			{
 				HttpClientInitializer = credentials,
 				ApplicationName = "CloudMounter",
+				// MELTARA_GOOGLE_API_URL (e.g. http://127.0.0.1:8090/) points Drive and userinfo at a stand-in; unset, Google's.
+				BaseUri = Environment.GetEnvironmentVariable("MELTARA_GOOGLE_API_URL"),
 			};
 
 			// Account details are read with the same credentials before the initializer is cached,

@@ -65,7 +65,11 @@ namespace Meltara.CloudMounter.Cloud {
 		string Localize(string text);
 	}
 
+	/// <summary>
+	/// The host's settings of one account, edited by its PrefsEditor.
+	/// </summary>
 	public interface IPreferences {
+		BasicOptions Options { get; }
 		void SaveChanges();
 	}
 

@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace Meltara.CloudMounter.Cloud {
 	/// <summary>
-	/// Base of the editors of a cloud's options; the host sets Options before showing it.
+	/// Base of the editors of a cloud's options; it edits the options that the preferences hold.
 	/// </summary>
 	public class PrefsEditor : UserControl {
 		protected readonly IPreferences preferences;
@@ -11,6 +11,6 @@ namespace Meltara.CloudMounter.Cloud {
 			this.preferences = preferences;
 		}
 
-		public BasicOptions Options { get; set; }
+		public BasicOptions Options => preferences.Options;
 	}
 }

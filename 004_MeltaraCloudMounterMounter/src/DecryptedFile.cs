@@ -125,8 +125,8 @@ namespace Meltara.CloudMounter.Mounter
 					file.Position = Crypto.Crypto.Align(position);
 					var copy = Math.Min(count, FileBlockSize - shift);
 					// Keeps the existing block length when the new data ends before the old
-					// content does, so the block does not grow.
-					var encryptedOffset = (count + shift) < length ? length : FileBlockSize;
+					// content does, else the block ends where the new data ends.
+					var encryptedOffset = Math.Max(length, shift + copy);
 					Array.Copy(buffer, 0, target, shift, copy);
 					EncryptAndWrite(target, 0, encryptedOffset);
 					offset += copy;

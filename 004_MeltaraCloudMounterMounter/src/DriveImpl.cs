@@ -55,7 +55,7 @@ namespace Meltara.CloudMounter.Mounter
 			}
 
 			var encryption = GetEncryption(path);
-			var fileMeta = fileOrDirectory as File;
+			var fileMeta = fileOrDirectory as Cloud.File;
 			if (fileMeta == null)
 			{
 				switch (mode)
@@ -103,7 +103,7 @@ namespace Meltara.CloudMounter.Mounter
 					return files.EncryptionFile;
 				}
 
-				return files.GetAll().OfType<Directory>().Select(e => DetectRecFile(Path.Combine(directory, e.GetName()))).Where(e => e != null).FirstOrDefault();
+				return files.GetAll().OfType<Directory>().Select(e => DetectRecFile(DrivePath.Combine(directory, e.GetName()))).Where(e => e != null).FirstOrDefault();
 			}
 
 			var encryption = new FolderEncryption {
@@ -175,7 +175,7 @@ namespace Meltara.CloudMounter.Mounter
 			encryptions.Remove(folder);
 		}
 
-		IFile ConvertFile(File sourceMeta, global::Meltara.CloudMounter.Mounter.Crypto.Crypto sourceCrypto, File destMeta, global::Meltara.CloudMounter.Mounter.Crypto.Crypto destCrypto, CancellationToken cancellationToken)
+		IFile ConvertFile(Cloud.File sourceMeta, global::Meltara.CloudMounter.Mounter.Crypto.Crypto sourceCrypto, Cloud.File destMeta, global::Meltara.CloudMounter.Mounter.Crypto.Crypto destCrypto, CancellationToken cancellationToken)
 		{
 			var sourceFile = cachedFiles.Download(sourceCrypto, sourceMeta, cloud, cancellationToken);
 			var destFile = cachedFiles.CreateEmptyFileDetached(destCrypto, destMeta);
@@ -205,12 +205,12 @@ namespace Meltara.CloudMounter.Mounter
 			return destFile;
 		}
 
-		Task ConvertAsync(string folder, IProgress<Crypto.Progress> progressReporter, Func<Cloud.Entry.Name, string> dirName, Func<Cloud.Entry.Name, string> fileName, Func<File, File, IFile> convertFile)
+		Task ConvertAsync(string folder, IProgress<Crypto.Progress> progressReporter, Func<Cloud.Entry.Name, string> dirName, Func<Cloud.Entry.Name, string> fileName, Func<Cloud.File, Cloud.File, IFile> convertFile)
 		{
 			return Task.Run(() => this.Convert(folder, progressReporter, dirName, fileName, convertFile));
 		}
 
-		void Convert(string folder, IProgress<Crypto.Progress> progressReporter, Func<Cloud.Entry.Name, string> dirName, Func<Cloud.Entry.Name, string> fileName, Func<File, File, IFile> convertFile)
+		void Convert(string folder, IProgress<Crypto.Progress> progressReporter, Func<Cloud.Entry.Name, string> dirName, Func<Cloud.Entry.Name, string> fileName, Func<Cloud.File, Cloud.File, IFile> convertFile)
 		{
 			var progress = new Crypto.Progress();
 
@@ -220,7 +220,7 @@ namespace Meltara.CloudMounter.Mounter
 
 			void ConvertRec(string directory, Directory targetParent)
 			{
-				void ConvertFile(File file)
+				void ConvertFile(Cloud.File file)
 				{
 					var newFileName = fileName(file.OriginalName);
 					// A null name means the file is not part of this conversion, for example a
@@ -244,7 +244,7 @@ namespace Meltara.CloudMounter.Mounter
 						dest = cloud.MakeDir(targetParent, newDirectoryName);
 						newEntries.Add(dest);
 					}
-					ConvertRec(Path.Combine(directory, dir.GetName()), dest);
+					ConvertRec(DrivePath.Combine(directory, dir.GetName()), dest);
 					if (newDirectoryName != null)
 						oldEntries.Add(dir);
 				}
@@ -260,7 +260,7 @@ namespace Meltara.CloudMounter.Mounter
 
 					switch (entry)
 					{
-						case File f:
+						case Cloud.File f:
 							ConvertFile(f);
 							break;
 
@@ -301,7 +301,7 @@ namespace Meltara.CloudMounter.Mounter
 
 			// Detached local files are bound into the cache in place of the removed originals
 			// before their uploads start.
-			cachedFiles.Attach(detachedFiles, oldEntries.OfType<File>());
+			cachedFiles.Attach(detachedFiles, oldEntries.OfType<Cloud.File>());
 
 			foreach (var file in detachedFiles)
 				StartUpload(file, () => new Upload(Path.GetFileName(file.LocalPath), file.DrivePath, file.Meta.Id));
@@ -335,22 +335,22 @@ namespace Meltara.CloudMounter.Mounter
 			lock (directoryContentCache)
 			{
 				if (encryptions.TryGetValue(folder, out FolderEncryption _))
-					return (byte)FolderAPI.FolderEncryptionStates.Unlocked;
+					return (byte)FolderState.Unlocked;
 
 				if (GetDirectoryContentForPath(folder).EncryptionFile != null)
-					return (byte)FolderAPI.FolderEncryptionStates.Locked;
+					return (byte)FolderState.Locked;
 
-				// Walks up to the root; Path.GetDirectoryName returns null at the root, which ends
+				// Walks up to the root; DrivePath.GetDirectoryName returns null at the root, which ends
 				// the loop.
 				var current = folder;
 				while (!String.IsNullOrEmpty(current))
 				{
 					if (encryptions.ContainsKey(current) || GetDirectoryContentForPath(current).EncryptionFile != null)
-						return (byte)FolderAPI.FolderEncryptionStates.Enroute;
-					current = Path.GetDirectoryName(current);
+						return (byte)FolderState.NoMenu;
+					current = DrivePath.GetDirectoryName(current);
 				}
 
-				return (byte)FolderAPI.FolderEncryptionStates.Free;
+				return (byte)FolderState.Decrypted;
 			}
 		}
 
@@ -547,9 +547,9 @@ namespace Meltara.CloudMounter.Mounter
 				lock (directoryContentCache)
 				{
 					// The parent listing is edited in place instead of being reloaded.
-					var parent = directoryContentCache.Get(Path.GetDirectoryName(path));
+					var parent = directoryContentCache.Get(DrivePath.GetDirectoryName(path));
 					if (parent != null)
-						parent.Remove(Path.GetFileName(path));
+						parent.Remove(DrivePath.GetFileName(path));
 				}
 			}
 		}
@@ -573,7 +573,8 @@ namespace Meltara.CloudMounter.Mounter
 				// Loaded uploads have no open file yet; the null values are replaced when Mounted
 				// restores them.
 				foreach (var upload in uploads)
-					pendingUploads[upload] = null;
+					if (!pendingUploads.Keys.Any(u => u.local == upload.local))
+						pendingUploads[upload] = null;
 			}
 
 			AppendUploads(LoadUploads());
@@ -664,7 +665,7 @@ namespace Meltara.CloudMounter.Mounter
 			var info = e.ToDokanFile();
 			// An open cached file reports its local size, which can differ from the cloud size
 			// before upload finishes.
-			if (e is File fEntry && cachedFiles.Get(fEntry) is IFile openedFile)
+			if (e is Cloud.File fEntry && cachedFiles.Get(fEntry) is IFile openedFile)
 				info.Length = openedFile.Meta.GetFileSize();
 			return info;
 		}
@@ -714,7 +715,7 @@ namespace Meltara.CloudMounter.Mounter
 				{
 					return encryption;
 				}
-				path = Path.GetDirectoryName(path);
+				path = DrivePath.GetDirectoryName(path);
 			}
 			return null;
 		}
@@ -731,7 +732,7 @@ namespace Meltara.CloudMounter.Mounter
 					{
 						return files.EncryptionFile;
 					}
-					path = Path.GetDirectoryName(path);
+					path = DrivePath.GetDirectoryName(path);
 				}
 			}
 			return null;
@@ -751,9 +752,9 @@ namespace Meltara.CloudMounter.Mounter
 			return directory;
 		}
 
-		File ResolveFile(string path)
+		Cloud.File ResolveFile(string path)
 		{
-			var file = ResolveMeta(path) as File;
+			var file = ResolveMeta(path) as Cloud.File;
 			if (file == null)
 			{
 				throw new OperationException() { error = NtStatus.ObjectNameNotFound };
@@ -764,7 +765,7 @@ namespace Meltara.CloudMounter.Mounter
 		Entry ResolveMeta(string path)
 		{
 			lock (directoryContentCache)
-				return GetDirectoryContentForPath(Path.GetDirectoryName(path)).Get(Path.GetFileName(path));
+				return GetDirectoryContentForPath(DrivePath.GetDirectoryName(path)).Get(DrivePath.GetFileName(path));
 		}
 
 		public NtStatus FlushFileBuffers(string path, DokanFileInfo info)
@@ -810,7 +811,7 @@ namespace Meltara.CloudMounter.Mounter
 						{
 							// An upload whose remote entry or local copy cannot be restored is
 							// dropped from the list and logged as lost.
-							var restoredUpload = cachedFiles.Restore(cloud.Get(upload.remote) as File, upload);
+							var restoredUpload = cachedFiles.Restore(cloud.Get(upload.remote) as Cloud.File, upload);
 							if (restoredUpload != null)
 							{
 								StartUpload(restoredUpload, () => upload);
@@ -835,10 +836,10 @@ namespace Meltara.CloudMounter.Mounter
 		{
 			logger.Info($"Moving {oldPath} -> {newPath}");
 
-			var newDirectoryPath = Path.GetDirectoryName(newPath);
-			var newFileName = Path.GetFileName(newPath);
-			var oldDirectoryPath = Path.GetDirectoryName(oldPath);
-			var oldFileName = Path.GetFileName(oldPath);
+			var newDirectoryPath = DrivePath.GetDirectoryName(newPath);
+			var newFileName = DrivePath.GetFileName(newPath);
+			var oldDirectoryPath = DrivePath.GetDirectoryName(oldPath);
+			var oldFileName = DrivePath.GetFileName(oldPath);
 
 			var oldEntry = ResolveMeta(oldPath);
 			if (oldEntry == null)
@@ -864,14 +865,9 @@ namespace Meltara.CloudMounter.Mounter
 
 			lock (directoryContentCache)
 			{
-				// A moved directory keeps its cached listing under the new path instead of
-				// reloading it.
-				var entries = directoryContentCache.Get(oldPath);
-				if (entries != null)
-				{
-					directoryContentCache.Update(newPath, entries);
-					directoryContentCache.Forget(oldPath);
-				}
+				// A moved directory's listings are read again under the new path, since the
+				// entries' ids can change with the move (a Local id is the path).
+				ReloadDirectoryContentCache(oldPath);
 
 				directoryContentCache.Get(oldDirectoryPath)?.Remove(oldFileName);
 				directoryContentCache.Get(newDirectoryPath)?.Add(newEntry);
@@ -890,18 +886,31 @@ namespace Meltara.CloudMounter.Mounter
 		{
 			lock (pendingUploads)
 			{
-				// Cancelled uploads are saved before the list is cleared so they are resumed on
-				// the next mount.
+				// Cancelled uploads are saved and kept in the list, so Dispose keeps their local
+				// copies and they are resumed on the next mount.
 				foreach (var upload in pendingUploads.Values)
 				{
 					upload.CancelUpload();
 				}
 				SaveUploads();
-				pendingUploads.Clear();
 			}
 
 			cachedFiles.Shutdown();
 			unmountCompleted.SetResult(true);
+		}
+
+		/// <summary>
+		/// Cancels the running uploads and returns the unfinished ones; they stay pending.
+		/// </summary>
+		public Uploads StopUploads()
+		{
+			lock (pendingUploads)
+			{
+				foreach (var file in pendingUploads.Values)
+					file?.CancelUpload();
+				SaveUploads();
+				return new Uploads(pendingUploads.Keys);
+			}
 		}
 
 		private NtStatus ResolveDirectoryAccess(FileMode mode, DokanNet.FileAccess access, DokanFileInfo info)
@@ -918,9 +927,9 @@ namespace Meltara.CloudMounter.Mounter
 		private NtStatus Create(string path, FileMode mode, DokanNet.FileAccess access, DokanFileInfo info, bool deleteOnClose, FolderEncryption? encryption)
 		{
 			logger.Info($"Creating {path}");
-			string directoryPath = Path.GetDirectoryName(path);
+			string directoryPath = DrivePath.GetDirectoryName(path);
 			var parentDir = ResolveDirectory(directoryPath);
-			string newName = Path.GetFileName(path);
+			string newName = DrivePath.GetFileName(path);
 
 			string localName = null;
 
@@ -972,7 +981,7 @@ namespace Meltara.CloudMounter.Mounter
 			}
 		}
 
-		private NtStatus Open(string path, FileMode mode, DokanNet.FileAccess access, DokanFileInfo info, bool deleteOnClose, FolderEncryption? encryption, File fileMeta)
+		private NtStatus Open(string path, FileMode mode, DokanNet.FileAccess access, DokanFileInfo info, bool deleteOnClose, FolderEncryption? encryption, Cloud.File fileMeta)
 		{
 			// Write access downloads the file into the upload cache so changes can be uploaded
 			// when the handle closes.
@@ -1021,12 +1030,12 @@ namespace Meltara.CloudMounter.Mounter
 			return NtStatus.NotImplemented;
 		}
 
-		private NtStatus Truncate(string path, DokanFileInfo info, File fileMeta)
+		private NtStatus Truncate(string path, DokanFileInfo info, Cloud.File fileMeta)
 		{
-			File metaResult = null;
+			Cloud.File metaResult = null;
 			lock (cachedFiles)
 			{
-				info.Context = cachedFiles.Truncate(fileMeta, cloud);
+				info.Context = cachedFiles.Truncate(GetEncryption(path)?.crypto, fileMeta, cloud);
 			}
 			logger.Info($"Truncated file {path}: {metaResult}");
 			return DokanNet.NtStatus.Success;

@@ -49,6 +49,9 @@ namespace Meltara.CloudMounter.Mounter
 		{
 			// A cached instance is reused before a new download starts.
 			IFile file = Get(meta) ?? Put(meta, DownloadFileDetached(meta, downloader, tmpFolder, cancellationToken));
+			// A copy that moved with its file still holds the entry of the old place.
+			if (file.Meta.Id != meta.Id)
+				file.Meta = meta;
 			if (crypto != null)
 			{
 				if (file is DecryptedFile)
@@ -77,11 +80,11 @@ namespace Meltara.CloudMounter.Mounter
 			return Put(meta, CreateEmptyFileDetached(crypto, meta));
 		}
 		
-		public IFile Truncate(Cloud.File meta, IAsyncCloudFileContentSetter uploader)
+		public IFile Truncate(Crypto.Crypto crypto, Cloud.File meta, IAsyncCloudFileContentSetter uploader)
 		{
 			IFile f = Get(meta);
 			if (f == null)
-				return CreateEmpty(null, meta);
+				return CreateEmpty(crypto, meta);
 			else
 			{
 				// The remote content is emptied synchronously before the local size is reset.

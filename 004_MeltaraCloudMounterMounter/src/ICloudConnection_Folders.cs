@@ -15,7 +15,7 @@ namespace Meltara.CloudMounter.Mounter{
             var folder  = Path.Combine(Path.Combine(pathComponents), cloud.BasicOptions.ConnectionId);
             // CreateDirectory does nothing when the folder already exists, so repeated calls are
             // harmless.
-            Directory.CreateDirectory(folder);
+            System.IO.Directory.CreateDirectory(folder);
             return folder;
         }
     }

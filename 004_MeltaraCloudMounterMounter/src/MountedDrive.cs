@@ -10,6 +10,7 @@ using FileAccess = DokanNet.FileAccess;
 
 using Meltara.CloudMounter.Cloud;
 using Meltara.CloudMounter.Cloud.Error;
+using Meltara.CloudMounter.Dokan;
 
 namespace Meltara.CloudMounter.Mounter
 {
@@ -17,7 +18,7 @@ namespace Meltara.CloudMounter.Mounter
     /// Runs the mount on a background task and retries the cloud connection until sign-in succeeds
     /// or the instance is disposed.
     /// </summary>
-    public sealed class MountedDrive : IDisposable
+    public sealed class MountedDrive : IMountedDrive, IDisposable
     {
         private readonly Options options;
         private readonly Task task;
@@ -65,7 +66,10 @@ namespace Meltara.CloudMounter.Mounter
             {
                 try
                 {
-                    impl = new DriveImpl(cloud, OnMount, options.Uploads);
+                    var mounted = new TaskCompletionSource<DriveImpl>();
+                    var unmounted = new TaskCompletionSource<bool>();
+                    mounted.Task.ContinueWith(_ => { OnMount(true); unmounted.Task.ContinueWith(__ => OnMount(false), TaskContinuationOptions.ExecuteSynchronously); }, TaskContinuationOptions.ExecuteSynchronously);
+                    impl = new DriveImpl(cloud, mounted, unmounted, options.Uploads);
                     var operations = new Operations(options, impl, LogManager.GetLogger("dokan"));
 
                     operations.Mount(write_protected, options.CloudOptions);
@@ -90,7 +94,7 @@ namespace Meltara.CloudMounter.Mounter
             {
                 if (impl != null)
                 {
-                    Dokan.Unmount(options.Letter[0]);
+                    DokanNet.Dokan.Unmount(options.Letter[0]);
                     // Pending uploads are taken before ClearImpl disposes the implementation, so
                     // they survive into the options for the next mount.
                     options.Uploads = impl.StopUploads();
@@ -108,6 +112,12 @@ namespace Meltara.CloudMounter.Mounter
                 impl = null;
             }
         }
+
+        public void Unmount() => Dispose();
+
+        public Task Task => task;
+
+        public Crypto.IFolderAPI CryptoApi => impl;
 
         public bool IsMounted { get; private set; }
         private void OnMount(bool mounted)

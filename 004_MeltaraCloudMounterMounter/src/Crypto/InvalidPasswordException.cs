@@ -1,0 +1,8 @@
+using System;
+
+namespace Meltara.CloudMounter.Mounter.Crypto
+{
+    public class InvalidPasswordException : Exception
+    {
+    }
+}

@@ -57,7 +57,8 @@ static class Program
 				}
 				catch (Exception e)
 				{
-					Console.WriteLine($"{e.GetType().Name}: {e.Message}");
+					var error = (e as AggregateException)?.InnerException ?? e;
+					Console.WriteLine(error is OperationException failed ? failed.error.ToString() : $"{error.GetType().Name}: {error.Message}");
 				}
 			}
 		}

@@ -40,7 +40,7 @@ namespace Meltara.CloudMounter.Cloud.OneDrive {
         /// writes across threads.
         /// </summary>
         public sealed class TokenStore {
-            public static string FilePath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Meltara Software", "CloudMounter", "OneDrive.Auth");
+            public static string FilePath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Meltara Software", "CloudMounter", "OneDrive.Auth");
             private static readonly TokenCache tokenCache = new TokenCache();
             private static readonly Object tokenLock = new Object();
 

@@ -14,7 +14,7 @@ namespace Meltara.CloudMounter.Mounter
             Directory.CreateDirectory(dir);
             return dir;
         }
-        public static readonly string Local = MakeDir(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Meltara Software", "CloudMounter");
+        public static readonly string Local = MakeDir(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Meltara Software", "CloudMounter");
         /// <summary>
         /// The random last segment gives each process its own downloads root, so separate sessions
         /// never share cached copies.

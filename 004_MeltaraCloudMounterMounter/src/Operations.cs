@@ -78,7 +78,10 @@ namespace Meltara.CloudMounter.Dokan
 				// A write-protected mount opens existing entries for reading only.
 				if (writeProtected && ((access & Writing) != 0 || mode != FileMode.Open && mode != FileMode.OpenOrCreate))
 					return DokanResult.AccessDenied;
-				return impl.CreateFile(fileName, writeProtected ? FileMode.Open : mode, access, info, info.DeleteOnClose);
+				var status = impl.CreateFile(fileName, writeProtected ? FileMode.Open : mode, access, info, info.DeleteOnClose);
+				if (info.Context is IFile file)
+					file.DrivePath = fileName;
+				return status;
 			});
 		}
 

@@ -87,7 +87,7 @@ async Task Handle(HttpContext c)
 	var method = c.Request.Method;
 	var path = c.Request.Path.Value.Replace("/drive/v3/", "/");
 	if (path == "/standin/throttle") { throttle = int.Parse(q["count"]); return; }
-	if (c.Request.Headers.Authorization != "Bearer " + token) { await Fail(c, 401, "authError", "Invalid Credentials"); return; }
+	if (c.Request.Headers.Authorization != "Bearer " + token) { await Fail(c, 403, "authError", "Invalid Credentials"); return; }
 	if (throttle > 0) { throttle--; await Fail(c, 403, "rateLimitExceeded", "Rate Limit Exceeded"); return; }
 
 	if (path == "/userinfo/v2/me")

@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Json;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using DokanNet;
@@ -32,6 +33,9 @@ static class Program
 		Options options;
 		using (var input = System.IO.File.OpenRead(args[0]))
 			options = (Options)serializer.ReadObject(input);
+		// What the host hands in: the Dropbox sign-in screen and the OneDrive token store.
+		Meltara.CloudMounter.Cloud.Dropbox.Options.AuthenticatorUIFactory = () => new SignIn();
+		Meltara.CloudMounter.Cloud.OneDrive.Options.TokenStore.FilePath = Path.Combine(AppDataFolder.Local, "OneDrive.Auth");
 
 		var mounted = new TaskCompletionSource<bool>();
 		var mountedDrive = new MountedDrive(false, options, isMounted => { if (isMounted) mounted.TrySetResult(true); }, e =>
@@ -48,7 +52,8 @@ static class Program
 			string line;
 			while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
 			{
-				var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+				// A word in double quotes may hold spaces.
+				var words = Regex.Matches(line, "\"([^\"]*)\"|\\S+").Select(word => word.Groups[1].Success ? word.Groups[1].Value : word.Value).ToArray();
 				if (words.Length == 0)
 					continue;
 				try
@@ -129,6 +134,8 @@ static class Program
 				crypto.EncryptAsync(path, words[2], string.Join(" ", words.Skip(names ? 4 : 3)), true, names, CancellationToken.None, new Progress()).Wait();
 				break;
 			case "decrypt":
+				// As the encryption menu does, a wrong password is refused before anything is changed.
+				crypto.GetPasswordVerifierAsync(path).Result.AreFilenamesEncrypted(new Meltara.CloudMounter.Mounter.Crypto.Crypto(words[2]));
 				crypto.DecryptAsync(path, words[2], CancellationToken.None, new Progress()).Wait();
 				break;
 			case "lock":
@@ -165,6 +172,22 @@ static class Program
 		drive.Cleanup(path, info);
 		drive.CloseFile(path, info);
 		return status;
+	}
+
+	/// <summary>
+	/// The sign-in screen: prints the authorize address and reads the addresses the browser was sent
+	/// back to; an empty line or the end of the input closes it.
+	/// </summary>
+	sealed class SignIn : Meltara.CloudMounter.Cloud.IRedirectAuthenticatorUI
+	{
+		public void Navigate(Uri authorizeUri, Func<Uri, bool> isRedirect)
+		{
+			Console.WriteLine($"sign in at {authorizeUri}, then enter the address it redirects to:");
+			string line;
+			while (!string.IsNullOrWhiteSpace(line = Console.ReadLine()))
+				if (Uri.TryCreate(line.Trim(), UriKind.Absolute, out var uri) && isRedirect(uri))
+					return;
+		}
 	}
 
 	sealed class Progress : IProgress<Meltara.CloudMounter.Mounter.Crypto.Progress>

@@ -8,7 +8,9 @@ using System.Net.Sockets;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Threading.Tasks;
+using DokanNet;
 using Meltara.CloudMounter.Cloud;
+using Meltara.CloudMounter.Tests;
 using Xunit;
 using File = Meltara.CloudMounter.Cloud.File;
 using GDriveOptions = Meltara.CloudMounter.Cloud.GDrive.Options;
@@ -100,17 +102,17 @@ public class GoogleDriveTests : IDisposable
 	}
 
 	[Fact]
-	public async Task GoogleDocIsReadOnlyShortcut()
+	public async Task GoogleDocIsReadOnlyShortcutThatTheDriveRefusesToChange()
 	{
 		System.IO.File.WriteAllText(Path.Combine(temp, "drive", "doc1.json"),
 			"{\"name\":\"Plan\",\"mimeType\":\"application/vnd.google-apps.document\",\"sharedWithMe\":true}");
-		using var cloud = await Connect();
-		var shared = (Meltara.CloudMounter.Cloud.Directory)cloud.GetChildren(cloud.GetRootDirectory()).Single();
-		var doc = (File)cloud.GetChildren(shared).Single();
-		Assert.Equal("Plan.document.url", doc.GetName());
-		Assert.True(doc.IsReadOnly());
-		Assert.Contains("id=doc1", await Read(cloud, doc));
-		await Assert.ThrowsAsync<Meltara.CloudMounter.Cloud.Error.Entry.IsReadonly>(() => cloud.SetFileContentAsync(doc, Text("x"), default));
+		using var d = new Drive().Mount(await GDriveOptions.AuthenticateAsync(USER), 'G');
+		Assert.Equal(new[] { "Plan.document.url" }, d.List(@"\Shared with me"));
+		Assert.Equal(NtStatus.AccessDenied, d.Open(@"\Shared with me\Plan.document.url", FileMode.OpenOrCreate, DokanNet.FileAccess.WriteData, out _));
+		Assert.Equal(NtStatus.AccessDenied, d.Move(@"\Shared with me\Plan.document.url", @"\Plan.url"));
+		Assert.Contains("id=doc1", Drive.S(d.Read(@"\Shared with me\Plan.document.url")));
+		d.Dispose();
+		Assert.Empty(d.Options.Uploads);
 	}
 
 	[Fact]

@@ -7,6 +7,8 @@ using Meltara.CloudMounter.Cloud;
 using Meltara.CloudMounter.Cloud.Error;
 using Directory = Meltara.CloudMounter.Cloud.Directory;
 using File = Meltara.CloudMounter.Cloud.File;
+using Meltara.CloudMounter.Tests;
+using DokanNet;
 using Xunit;
 using OneDrive = Meltara.CloudMounter.Cloud.OneDrive;
 
@@ -114,5 +116,26 @@ public class OneDriveTests : IDisposable
 		await Assert.ThrowsAsync<AccessDenied>(() => cloud.SetFileContentAsync(theirs, new MemoryStream(new byte[1]), default));
 		RevokeTokens();
 		await Assert.ThrowsAsync<Auth.Failed>(() => cloud.GetFileContentAsync(theirs, new MemoryStream()));
+	}
+
+	[Fact]
+	public async Task Drive_RefusesChangesToSharedItemsAndAddingToSharedWithMe()
+	{
+		Share("theirs.txt");
+		var options = await OneDrive.Options.AuthenticateAsync();
+		System.IO.File.WriteAllText(Path.Combine(System.IO.Directory.CreateDirectory(Path.Combine(root, "drive")).FullName, "mine.txt"), "mine");
+		string[] Items() => System.IO.Directory.GetFileSystemEntries(Path.Combine(root, "drive")).Concat(System.IO.Directory.GetFileSystemEntries(Path.Combine(root, "shared"))).ToArray();
+		var items = Items();
+		using var d = new Drive().Mount(options, 'O');
+		// Written content, or an open that truncates, is refused; reading is not.
+		foreach (var (mode, access) in new[] { (FileMode.Open, DokanNet.FileAccess.WriteData), (FileMode.Create, DokanNet.FileAccess.ReadData), (FileMode.Truncate, DokanNet.FileAccess.ReadData) })
+			Assert.Equal(NtStatus.AccessDenied, d.Open(@"\Shared with me\theirs.txt", mode, access, out _));
+		Assert.Equal(NtStatus.AccessDenied, d.Move(@"\Shared with me\theirs.txt", @"\theirs.txt"));
+		Assert.NotEqual(NtStatus.Success, d.Open(@"\Shared with me\NewDir", FileMode.CreateNew, DokanNet.FileAccess.ReadData, out _, true));
+		Assert.NotEqual(NtStatus.Success, d.Move(@"\mine.txt", @"\Shared with me\mine.txt"));
+		Assert.Equal("theirs.txt", Drive.S(d.Read(@"\Shared with me\theirs.txt")));
+		d.Dispose();
+		Assert.Empty(d.Options.Uploads);
+		Assert.Equal(items, Items());
 	}
 }

@@ -40,7 +40,7 @@ namespace Meltara.CloudMounter.Cloud.OneDrive {
         /// writes across threads.
         /// </summary>
         public sealed class TokenStore {
-            public static string FilePath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Meltara Software", "CloudMounter", "OneDrive.Auth");
+            public static string FilePath;
             private static readonly TokenCache tokenCache = new TokenCache();
             private static readonly Object tokenLock = new Object();
 
@@ -74,7 +74,6 @@ namespace Meltara.CloudMounter.Cloud.OneDrive {
                 // access does not rewrite the same data.
                 if (args.TokenCache.HasStateChanged) {
                     lock (tokenLock) {
-                        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(FilePath));
                         System.IO.File.WriteAllBytes(FilePath, args.TokenCache.Serialize());
                         args.TokenCache.HasStateChanged = false;
                     }

@@ -12,12 +12,14 @@ using FileAccess = DokanNet.FileAccess;
 namespace Meltara.CloudMounter.Dokan
 {
 	/// <summary>
-	/// Dokan's calls onto DriveImpl. Each call is traced; an OperationException gives its status, any
-	/// other exception is logged and gives InternalError. A write-protected mount refuses writes.
+	/// Dokan's calls onto DriveImpl. Each call is traced; an OperationException gives its status, a
+	/// change the cloud refuses gives AccessDenied, any other exception is logged and gives
+	/// InternalError. A write-protected mount refuses writes, and a read-only file writes to its content.
 	/// </summary>
 	internal sealed class Operations : IDokanOperations
 	{
 		const FileAccess Writing = FileAccess.WriteData | FileAccess.AppendData | FileAccess.WriteAttributes | FileAccess.Delete;
+		const FileAccess WritingContent = FileAccess.WriteData | FileAccess.AppendData;
 
 		// An unlimited or unreported quota shows as 1 PiB free.
 		const long Unlimited = 1L << 50;
@@ -62,6 +64,10 @@ namespace Meltara.CloudMounter.Dokan
 			{
 				trace.result.Status = e.error;
 			}
+			catch (Exception e) when (((e as AggregateException)?.InnerException ?? e) is Cloud.Error.AccessDenied or Cloud.Error.Entry.IsReadonly)
+			{
+				trace.result = new Result { Status = DokanResult.AccessDenied, Exception = e };
+			}
 			catch (Exception e)
 			{
 				trace.result = new Result { Status = DokanResult.InternalError, Exception = e };
@@ -77,6 +83,9 @@ namespace Meltara.CloudMounter.Dokan
 			{
 				// A write-protected mount opens existing entries for reading only.
 				if (writeProtected && ((access & Writing) != 0 || mode != FileMode.Open && mode != FileMode.OpenOrCreate))
+					return DokanResult.AccessDenied;
+				// A read-only file opens as Windows opens one: its content is not written, overwritten or truncated.
+				if (((access & WritingContent) != 0 || mode == FileMode.Create || mode == FileMode.Truncate) && IsReadOnlyFile(fileName))
 					return DokanResult.AccessDenied;
 				var status = impl.CreateFile(fileName, writeProtected ? FileMode.Open : mode, access, info, info.DeleteOnClose);
 				if (info.Context is IFile file)
@@ -238,6 +247,19 @@ namespace Meltara.CloudMounter.Dokan
 			{
 				impl.GetFileInformation(path);
 				return true;
+			}
+			catch (OperationException)
+			{
+				return false;
+			}
+		}
+
+		bool IsReadOnlyFile(string path)
+		{
+			try
+			{
+				var attributes = impl.GetFileInformation(path).Attributes;
+				return attributes.HasFlag(FileAttributes.ReadOnly) && !attributes.HasFlag(FileAttributes.Directory);
 			}
 			catch (OperationException)
 			{

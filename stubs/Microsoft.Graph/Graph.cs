@@ -88,7 +88,13 @@ namespace Microsoft.Graph {
         internal static string At(string name) => Path.Combine(Environment.GetEnvironmentVariable("ONEDRIVE_STANDIN_ROOT"), name);
         internal static ServiceException Fail(string code) => new ServiceException(new Error { Code = code });
         internal static bool IsShared(string id) => id.StartsWith("s:");
-        internal static string PathOf(string id) => Path.Combine(At(IsShared(id) ? "shared" : "drive"), id.Substring(IsShared(id) ? 2 : 0).TrimStart('/'));
+        /// <summary>An id that names no item, or an item under a folder that is not there, is itemNotFound.</summary>
+        internal static string PathOf(string id) {
+            if (!id.StartsWith("/") && !IsShared(id)) throw Fail("itemNotFound");
+            var path = Path.Combine(At(IsShared(id) ? "shared" : "drive"), id.Substring(IsShared(id) ? 2 : 0).TrimStart('/'));
+            if (!Directory.Exists(Path.GetDirectoryName(path))) throw Fail("itemNotFound");
+            return path;
+        }
         internal static string Child(string id, string name) => id.TrimEnd('/') + "/" + name;
         internal static void Change(string id) {
             if (IsShared(id)) throw Fail("accessDenied");
@@ -250,6 +256,7 @@ namespace Microsoft.Graph {
         public async Task<UploadSession> PostAsync(CancellationToken cancellationToken) {
             await client.Authenticate();
             Service.Change(id);
+            Service.PathOf(id);
             var url = Service.At(Path.Combine("sessions", Guid.NewGuid().ToString("N")));
             File.WriteAllText(url + ".item", id);
             File.Create(url).Dispose();

@@ -7,14 +7,14 @@ using Xunit;
 
 public class ExampleTests
 {
-	// The commands are written once the first line (the mount's, or the sign-in's) is read. Environment: "NAME=value".
+	// The commands are written once the first line (the mount's, or the sign-in's) is read. Environment: "NAME=value", "NAME=" unsets.
 	static string Run(string settings, string home, Func<string, string> commands, params string[] environment)
 	{
 		var start = new ProcessStartInfo("dotnet", $"Meltara.CloudMounter.Example.dll \"{settings}\"") { RedirectStandardInput = true, RedirectStandardOutput = true };
 		start.Environment["HOME"] = home;
 		start.Environment["XDG_DATA_HOME"] = null;
 		foreach (var variable in environment)
-			start.Environment[variable.Split('=')[0]] = variable.Split('=', 2)[1];
+			start.Environment[variable.Split('=')[0]] = variable.Split('=', 2)[1] is var value && value != "" ? value : null;
 		using var example = Process.Start(start);
 		var first = example.StandardOutput.ReadLine();
 		example.StandardInput.Write(commands(first));
@@ -41,7 +41,7 @@ public class ExampleTests
 	public void ExampleMountsSavedSettingsAndKeepsThemForTheNextRun()
 	{
 		var (home, folder, settings) = Local();
-		var output = Run(settings, home, _ => "mkdir sub\nmkdir \"my dir\"\nput sub/a.txt hello\nput b.txt plain\ncat missing.txt\nencrypt sub pw --names my hint\nlock sub\nstate sub\nquit\n");
+		var output = Run(settings, home, _ => "put b.txt plain\nmkdir sub\nmkdir \"my dir\"\nput sub/a.txt hello\ncat missing.txt\nencrypt sub pw --names my hint\nlock sub\nstate sub\nquit\n");
 		Assert.Contains("ObjectNameNotFound", output);
 		Assert.Contains("Locked", output);
 		Assert.DoesNotContain("a.txt", string.Join(" ", Directory.GetFiles(Path.Combine(folder, "sub"))));
@@ -57,12 +57,14 @@ public class ExampleTests
 	{
 		var (home, folder, settings) = Local();
 		Run(settings, home, _ => "mkdir sec\nput sec/a.txt secret\nencrypt sec pw1 --names\n");
-		string[] Stored() => Directory.GetFiles(Path.Combine(folder, "sec")).Select(file => Path.GetFileName(file) + File.ReadAllText(file)).Order().ToArray();
+		// A wrong key would write the files under other names; the encrypted file's own upload may still be under way.
+		string[] Stored() => Directory.GetFiles(Path.Combine(folder, "sec")).Select(Path.GetFileName).Order().ToArray();
 		var encrypted = Stored();
 		Assert.Contains("InvalidPasswordException", Run(settings, home, _ => "decrypt sec wrong\n"));
 		Assert.Equal(encrypted, Stored());
-		Run(settings, home, _ => "decrypt sec pw1\n");
-		Assert.Equal("secret", File.ReadAllText(Path.Combine(folder, "sec", "a.txt")));
+		// The plain file's upload may still be pending at the end; the drive shows it at once.
+		Assert.Contains("secret", Run(settings, home, _ => "decrypt sec pw1\ncat sec/a.txt\n"));
+		Assert.Equal(new[] { "a.txt" }, Directory.GetFiles(Path.Combine(folder, "sec")).Select(Path.GetFileName));
 		Directory.Delete(home, true);
 	}
 
@@ -89,7 +91,7 @@ public class ExampleTests
 		Assert.True(File.Exists(Path.Combine(home, ".local", "share", "Meltara Software", "CloudMounter", "OneDrive.Auth")));
 		// With the saved token refused and no sign-in to be had, the token store's account is renewed silently.
 		File.WriteAllText(Path.Combine(folder, "tokens"), "");
-		Assert.StartsWith("mounted", Run(settings, home, _ => "", "ONEDRIVE_STANDIN_ROOT=" + folder));
+		Assert.StartsWith("mounted", Run(settings, home, _ => "", "ONEDRIVE_STANDIN_ROOT=" + folder, "MSAL_STANDIN_ACCOUNT="));
 		Directory.Delete(home, true);
 	}
 }

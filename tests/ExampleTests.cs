@@ -13,8 +13,8 @@ public class ExampleTests
 		var start = new ProcessStartInfo("dotnet", $"Meltara.CloudMounter.Example.dll \"{settings}\"") { RedirectStandardInput = true, RedirectStandardOutput = true };
 		start.Environment["HOME"] = home;
 		start.Environment["XDG_DATA_HOME"] = null;
-		foreach (var variable in environment)
-			start.Environment[variable.Split('=')[0]] = variable.Split('=', 2)[1] is var value && value != "" ? value : null;
+		foreach (var pair in environment.Select(variable => variable.Split('=', 2)))
+			start.Environment[pair[0]] = pair[1] == "" ? null : pair[1];
 		using var example = Process.Start(start);
 		var first = example.StandardOutput.ReadLine();
 		example.StandardInput.Write(commands(first));

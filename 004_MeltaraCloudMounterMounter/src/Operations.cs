@@ -241,31 +241,22 @@ namespace Meltara.CloudMounter.Dokan
 			});
 		}
 
-		bool Exists(string path)
+		// The entry's attributes; null when the path names nothing.
+		FileAttributes? Attributes(string path)
 		{
 			try
 			{
-				impl.GetFileInformation(path);
-				return true;
+				return impl.GetFileInformation(path).Attributes;
 			}
 			catch (OperationException)
 			{
-				return false;
+				return null;
 			}
 		}
 
-		bool IsReadOnlyFile(string path)
-		{
-			try
-			{
-				var attributes = impl.GetFileInformation(path).Attributes;
-				return attributes.HasFlag(FileAttributes.ReadOnly) && !attributes.HasFlag(FileAttributes.Directory);
-			}
-			catch (OperationException)
-			{
-				return false;
-			}
-		}
+		bool Exists(string path) => Attributes(path) != null;
+
+		bool IsReadOnlyFile(string path) => Attributes(path) is FileAttributes attributes && attributes.HasFlag(FileAttributes.ReadOnly) && !attributes.HasFlag(FileAttributes.Directory);
 
 		public NtStatus SetEndOfFile(string fileName, long length, DokanFileInfo info)
 		{

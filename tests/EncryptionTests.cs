@@ -60,6 +60,9 @@ namespace Meltara.CloudMounter.Tests
 			Encrypt(true);
 			Assert.All(Stored("enc").Skip(1), n => Assert.EndsWith(".mountencr2", n));
 			ShownPlain();
+			Assert.Equal(DokanNet.NtStatus.Success, d.Move(@"\enc\b.txt", @"\enc\z.txt"));
+			Assert.All(Stored("enc").Skip(1), n => Assert.EndsWith(".mountencr2", n));
+			Assert.Equal(new[] { "a.txt", "sub", "z.txt" }, d.List(@"\enc"));
 		}
 
 		[Fact]
@@ -71,9 +74,12 @@ namespace Meltara.CloudMounter.Tests
 			d.Write(@"\enc\copy.bin", FileMode.Open, B("xyz"), offset: 70000);
 			B("xyz").CopyTo(data, 70000);
 			Assert.NotEqual(data, File.ReadAllBytes(d.At("enc/copy.bin.mountencr")));
+			d.Write(@"\enc\a.txt", FileMode.Open, B("!"), offset: 5);
+			Assert.Equal(DokanNet.NtStatus.Success, d.Move(@"\enc\a.txt", @"\enc\renamed.txt"));
 			d.Dispose();
 			(api = d.Mount().Mounted.CryptoApi).Unlock(@"\enc", "pw");
 			Assert.Equal(data, d.Read(@"\enc\copy.bin"));
+			Assert.Equal("alpha!", S(d.Read(@"\enc\renamed.txt")));
 		}
 
 		[Fact]

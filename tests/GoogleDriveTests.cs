@@ -116,11 +116,14 @@ public class GoogleDriveTests : IDisposable
 	}
 
 	[Fact]
-	public async Task ThrottledDownloadIsRetried()
+	public async Task ThrottledTransferIsRetried_ThenFailsWhenThrottlingOutlastsTheBackoff()
 	{
 		using var cloud = await Connect();
 		var file = await cloud.NewFileAsync(cloud.GetRootDirectory(), "x.txt", Text("hello"));
 		(await new HttpClient().PostAsync(url + "standin/throttle?count=2", null)).EnsureSuccessStatusCode();
 		Assert.Equal("hello", await Read(cloud, file));
+		(await new HttpClient().PostAsync(url + "standin/throttle?count=1000", null)).EnsureSuccessStatusCode();
+		await Task.WhenAll(Assert.ThrowsAsync<InvalidOperationException>(() => Read(cloud, file)),
+			Assert.ThrowsAsync<InvalidOperationException>(() => cloud.SetFileContentAsync(file, Text("bye"), default)));
 	}
 }

@@ -78,5 +78,7 @@ public class LocalTests : IDisposable
 		Assert.Throws<Meltara.CloudMounter.Cloud.Error.Entry.MoveNotAllowed>(() => cloud.Move(file, top, "b.txt", uploads, new CacheKeys()));
 		Assert.Throws<Meltara.CloudMounter.Cloud.Error.Entry.MoveNotAllowed>(() => cloud.Move(dir, top, "moved", uploads, new CacheKeys()));
 		Assert.Equal("renamed", cloud.Move(sibling, top, "renamed", new[] { root + "/dir2x/a.txt" }, new CacheKeys()).GetName());
+		Assert.False(cloud.IsMoveSafe(file, uploads));
+		Assert.True(cloud.IsMoveSafe(file, new string[0]));
 	}
 }

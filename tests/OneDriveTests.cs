@@ -82,6 +82,7 @@ public class OneDriveTests : IDisposable
 	public async Task Connection_ListsWritesReadsMovesDeletesAndReportsQuota()
 	{
 		Share("theirs.txt");
+		System.IO.Directory.CreateDirectory(Path.Combine(root, "shared", "theirs"));
 		using var cloud = await (await OneDrive.Options.AuthenticateAsync()).ConnectAsync();
 		var top = cloud.GetRootDirectory();
 		var dir = cloud.MakeDir(top, "dir");
@@ -100,7 +101,9 @@ public class OneDriveTests : IDisposable
 		cloud.Remove(dir);
 		var children = cloud.GetChildren(top).ToList();
 		Assert.Equal(new[] { "Shared with me", "renamed.txt" }, children.Select(e => e.GetName()));
-		Assert.Equal("theirs.txt", cloud.GetChildren((Directory)children[0]).Single().GetName());
+		var shared = cloud.GetChildren((Directory)children[0]).ToList();
+		Assert.Equal(new[] { "theirs", "theirs.txt" }, shared.Select(e => e.GetName()));
+		Assert.IsType<SharedDirectory>(shared[0]);
 		var drive = cloud.GetDrive();
 		Assert.Equal(3, drive.Used);
 		Assert.Equal(drive.Total - 3, drive.Free);

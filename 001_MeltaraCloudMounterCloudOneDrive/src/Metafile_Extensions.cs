@@ -38,6 +38,6 @@ namespace Meltara.CloudMounter.Cloud.OneDrive {
         /// and so they cannot be actually deeply browsed.
         /// We create a fake entry coherent with its type, which should prevent the user from navigating inside it.</summary>
         internal static Entry ToFakeEntry(this DriveItem meta)
-            => (meta.Folder != null ? (Entry) new SharedDirectory(meta.Id, meta.Name) : new SharedFile(meta.Id, meta.Name, meta.Size ?? meta.RemoteItem?.Size ?? 0)).FillTime(meta);
+            => ((meta.Folder ?? meta.RemoteItem?.Folder) != null ? (Entry) new SharedDirectory(meta.Id, meta.Name) : new SharedFile(meta.Id, meta.Name, meta.Size ?? meta.RemoteItem?.Size ?? 0)).FillTime(meta);
     }
 }

@@ -123,8 +123,7 @@ namespace Meltara.CloudMounter.Cloud.GDrive
 			// round, e.g. 700, then 700-1399, until it reaches 15000.
 			var timeout = 500 + rnd.Next(500);
 
-			// If the limit is reached while still rate limited, the method returns without having
-			// completed the download.
+			// If the limit is reached while still rate limited, the download fails.
 			while(timeout < 15000)
 			{
 				++requests;
@@ -162,6 +161,7 @@ namespace Meltara.CloudMounter.Cloud.GDrive
 
 				timeout += rnd.Next(timeout);
 			}
+			throw new System.InvalidOperationException();
 		}
 
 		public async Task SetFileContentAsync(File file, Stream content, CancellationToken cancellationToken)
@@ -182,8 +182,7 @@ namespace Meltara.CloudMounter.Cloud.GDrive
 			var rnd = new Random();
 			var timeout = 500 + rnd.Next(500);
 
-			// Same backoff as downloads; if the limit is reached the method returns without a
-			// completed upload.
+			// Same backoff as downloads; if the limit is reached the upload fails.
 			while (timeout < 15000)
 			{
 				++requests;
@@ -219,6 +218,7 @@ namespace Meltara.CloudMounter.Cloud.GDrive
 
 				timeout += rnd.Next(timeout);
 			}
+			throw new System.InvalidOperationException();
 		}
 
 		public IEnumerable<Entry> GetChildren(Directory parent)
@@ -231,9 +231,9 @@ namespace Meltara.CloudMounter.Cloud.GDrive
 				result.Add(new SharedDirectory(ID_SHARED_WITH_ME, NAME_SHARED_WITH_ME));
 			}
 
-			// The virtual shared folder is matched by name, so it is listed by query rather than
+			// The virtual shared folder is matched by its id, so it is listed by query rather than
 			// by parent id.
-			var query = parent.GetName() == NAME_SHARED_WITH_ME ? 
+			var query = parent.Id == ID_SHARED_WITH_ME ? 
 				$"sharedWithMe = true" : $"'{parent.Id}' in parents";
 			var request = service.Files.List();
 			// Only the fields needed to build entries are requested, plus the page token needed

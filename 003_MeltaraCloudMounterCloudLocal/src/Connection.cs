@@ -124,9 +124,9 @@ namespace Meltara.CloudMounter.Cloud.Local
 
 		public bool          IsMoveSafe(Entry source, IEnumerable<String> uploadingFiles) {
 			switch(source) {
-				case File f:	return uploadingFiles.Contains(f.Id);
+				case File f:	return !uploadingFiles.Contains(f.Id);
 				// A trailing backslash keeps "C:\a" from matching files under "C:\ab".
-				case Cloud.Directory _:	String id = source.Id; if(!id.EndsWith("\\")) id += "\\"; return uploadingFiles.Any((f) => f.StartsWith(id));
+				case Cloud.Directory _:	String id = source.Id; if(!id.EndsWith("\\")) id += "\\"; return !uploadingFiles.Any((f) => f.StartsWith(id));
 				default:		throw new InvalidCastException();
 			}
 		}

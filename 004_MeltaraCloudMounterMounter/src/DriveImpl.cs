@@ -4,6 +4,7 @@ using Meltara.CloudMounter.Dokan;
 using Meltara.CloudMounter.Mounter.Crypto;
 using log4net;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -24,7 +25,7 @@ namespace Meltara.CloudMounter.Mounter
 	{
 		readonly string uploadsFolder;
 		readonly string downloadsFolder;
-		IDictionary<string, FolderEncryption> encryptions = new Dictionary<string, FolderEncryption>();
+		IDictionary<string, FolderEncryption> encryptions = new ConcurrentDictionary<string, FolderEncryption>();
 		readonly ILog logger;
 		readonly Meltara.CloudMounter.Cloud.ICloudConnection cloud;
 		Dictionary<Upload, IFile> pendingUploads = new Dictionary<Upload, IFile>();
@@ -853,15 +854,29 @@ namespace Meltara.CloudMounter.Mounter
 				return NtStatus.ObjectPathNotFound;
 			}
 
+			// Inside one unlocked encrypted folder the cloud name follows Create's rule, so the moved
+			// entry stays recognised as encrypted.
+			var cloudName = newFileName;
+			var encryption = GetEncryption(newPath);
+			if (encryption.HasValue && encryption.Value.crypto == GetEncryption(oldPath)?.crypto)
+			{
+				if (encryption.Value.encryptNames)
+					cloudName = $"{Crypto_Helpers.EncodeName(encryption.Value.crypto, newFileName)}.mountencr2";
+				else if (oldEntry is Cloud.File)
+					cloudName += ".mountencr";
+			}
+
 			Entry newEntry;
 			lock (pendingUploads)
 			lock (cachedFiles)
 			{
 				// The pending upload targets and file cache are passed so a move can account for
 				// files not yet uploaded.
-				newEntry = cloud.Move(oldEntry, newDirectory, newFileName, pendingUploads.Keys.Select(u => u.remote), cachedFiles);
+				newEntry = cloud.Move(oldEntry, newDirectory, cloudName, pendingUploads.Keys.Select(u => u.remote), cachedFiles);
 				cachedFiles.Moved(oldPath, newPath);
 			}
+			if (cloudName != newFileName)
+				newEntry.LocalName = Entry.Name.Split(newFileName);
 
 			lock (directoryContentCache)
 			{

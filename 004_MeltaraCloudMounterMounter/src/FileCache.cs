@@ -231,6 +231,7 @@ namespace Meltara.CloudMounter.Mounter
 		public DirectoryContent(DirectoryContent other)
 		{
 			impl = new Dictionary<string, Entry>(other.impl, Comparer);
+			EncryptionFile = other.EncryptionFile;
 		}
 		
 		/// <summary>

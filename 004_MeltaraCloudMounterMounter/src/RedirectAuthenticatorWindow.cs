@@ -23,7 +23,7 @@ namespace Meltara.CloudMounter.Mounter
         /// </summary>
         public void Navigate(Uri authorizeUri, Func<Uri, bool> isRedirect)
         {
-            var eventHandle = new EventWaitHandle(false, EventResetMode.AutoReset);
+            using var eventHandle = new EventWaitHandle(false, EventResetMode.AutoReset);
 
             dispatcher.Invoke(
                 () => ShowWindow(authorizeUri, isRedirect, eventHandle));

@@ -10,8 +10,8 @@ namespace Meltara.CloudMounter.Mounter{
         readonly ICloudConnection cloud;
         readonly ILog logger;
         /// <summary>
-        /// Keyed by file, so one file has at most one pending upload; every access except Restart
-        /// and Dispose takes a lock on this dictionary.
+        /// Keyed by file, so one file has at most one pending upload; every access except Dispose
+        /// takes a lock on this dictionary.
         /// </summary>
         Dictionary<File, PendingUpload> pending = new Dictionary<File, PendingUpload>();
 
@@ -24,24 +24,27 @@ namespace Meltara.CloudMounter.Mounter{
             logger.Info($"Started upload of file at path {path} as {file.Meta}");
             PendingUpload upload;
             lock(pending){
-                // A repeat upload of the same file cancels and waits for the running one, then
-                // reuses its entry.
-                if(pending.TryGetValue(file, out upload)){
-                    upload.Cancel();
-                } else{
+                // A repeat upload of the same file reuses its entry.
+                if(!pending.TryGetValue(file, out upload)){
                     pending.Add(file, upload = new PendingUpload(path));
                 }
             }
-            // Started outside the lock, because Cancel waits on the task and the task itself locks
-            // the dictionary when it finishes.
+            // Cancelled, waited for and started outside the lock, because Cancel waits on the task
+            // and the task itself locks the dictionary when it finishes; an entry that the finished
+            // task removed meanwhile is put back.
+            upload.Cancel();
+            lock(pending){ pending[file] = upload; }
             upload.Start(token => UploadFile(upload, file, token));
         }
 
         public void CancelAll(){
+            List<PendingUpload> uploads;
             lock(pending){
-                foreach(var item in pending.Values){
-                    item.Cancel();
-                }
+                uploads = new List<PendingUpload>(pending.Values);
+            }
+            // Waited for outside the lock, which a finishing task takes.
+            foreach(var item in uploads){
+                item.Cancel();
             }
         }
 
@@ -60,8 +63,10 @@ namespace Meltara.CloudMounter.Mounter{
         public Uploads Serialize() => new Uploads(GetUploads());
 
         public void Restart(){
-            foreach(var kv in pending){
-                kv.Value.Start(token => UploadFile(kv.Value, kv.Key, token));
+            lock(pending){
+                foreach(var kv in pending){
+                    kv.Value.Start(token => UploadFile(kv.Value, kv.Key, token));
+                }
             }
         }
 
@@ -117,6 +122,7 @@ namespace Meltara.CloudMounter.Mounter{
 
             void Clear(){
                 canceler?.Dispose();
+                canceler = null;
                 task = null;
             }
         }

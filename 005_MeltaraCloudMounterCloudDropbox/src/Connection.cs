@@ -69,7 +69,7 @@ namespace Meltara.CloudMounter.Cloud.Dropbox
 
     public async Task GetFileContentAsync(File file, Stream content, CancellationToken cancellationToken)
     {
-      var meta = await ExecuteAsync(dropbox.Files.DownloadAsync(file.Id));
+      using var meta = await ExecuteAsync(dropbox.Files.DownloadAsync(file.Id));
       // The download response is awaited first, then its body stream is copied into the caller's
       // stream.
       await ExecuteAsync(Stream_CopyToAsync.CopyToAsync(meta.GetContentAsStreamAsync(), content, cancellationToken));

@@ -30,11 +30,11 @@ namespace Meltara.CloudMounter.Cloud.Dropbox
 
     protected override async Task<ICloudConnection> ConnectToCloud()
     {
+      var dropbox = new DropboxClient(token);
       try
       {
         // Tries the stored token first; only an authentication failure falls through to a fresh
         // sign-in.
-        var dropbox = new DropboxClient(token);
         var result = await dropbox.Users.GetCurrentAccountAsync();
 
         Account = result.Email;
@@ -43,6 +43,7 @@ namespace Meltara.CloudMounter.Cloud.Dropbox
       }
       catch (AuthException)
       {
+        dropbox.Dispose();
       }
 
       var opt = await AuthenticateAsync();
@@ -73,7 +74,7 @@ namespace Meltara.CloudMounter.Cloud.Dropbox
       if (auth == null) throw new Error.Auth.Cancelled();
 
 
-      var dropbox = new DropboxClient(auth.AccessToken);
+      using var dropbox = new DropboxClient(auth.AccessToken);
       var user = await dropbox.Users.GetCurrentAccountAsync();
 
       var opt = new Options(auth.AccessToken)

@@ -133,11 +133,12 @@ namespace Dropbox.Api.Files
 		public bool HasMore { get; internal set; }
 	}
 
-	public sealed class DownloadResponse
+	public sealed class DownloadResponse : IDisposable
 	{
 		readonly string local;
 		internal DownloadResponse(string local) { this.local = local; }
 		public Task<Stream> GetContentAsStreamAsync() => Task.FromResult<Stream>(System.IO.File.OpenRead(local));
+		public void Dispose() { }
 	}
 
 	public class WriteMode

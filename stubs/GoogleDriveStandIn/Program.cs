@@ -5,7 +5,7 @@
 // Usage: GoogleDriveStandIn PORT FOLDER USER [QUOTA_BYTES]
 // On start it stores a token for USER (the options' "user") in the FileDataStore that CloudMounter's
 // Google Drive options read; only that token is accepted. POST /standin/throttle?count=N refuses the
-// next N requests with 403 rateLimitExceeded.
+// next N content transfers (downloads and upload requests) with 403 rateLimitExceeded.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -88,7 +88,7 @@ async Task Handle(HttpContext c)
 	var path = c.Request.Path.Value.Replace("/drive/v3/", "/");
 	if (path == "/standin/throttle") { throttle = int.Parse(q["count"]); return; }
 	if (c.Request.Headers.Authorization != "Bearer " + token) { await Fail(c, 403, "authError", "Invalid Credentials"); return; }
-	if (throttle > 0) { throttle--; await Fail(c, 403, "rateLimitExceeded", "Rate Limit Exceeded"); return; }
+	if (throttle > 0 && (q["alt"] == "media" || path.StartsWith("/upload"))) { throttle--; await Fail(c, 403, "rateLimitExceeded", "Rate Limit Exceeded"); return; }
 
 	if (path == "/userinfo/v2/me")
 	{

@@ -3,7 +3,8 @@
 // named by ONEDRIVE_STANDIN_ROOT: the signed-in user's drive is its "drive" folder, the items shared
 // with the user lie in its "shared" folder, and a request passes only with a bearer token listed in
 // its "tokens" file, where the Microsoft.Identity.Client stand-in lists the tokens it issues.
-// Ids: "/" is the root, "/a/b" an item of the drive, "s:/a" a shared item, which may not be changed.
+// Ids: "/" is the root, "/a/b" an item of the drive, "s:/a" a shared item, which may not be changed and,
+// as in Graph's sharedWithMe, carries its size and folder facet on its remoteItem.
 // A builder here is its own request: Request() returns the builder.
 using System;
 using System.Collections.Generic;
@@ -35,6 +36,7 @@ namespace Microsoft.Graph {
     }
     public class RemoteItem {
         public long? Size { get; set; }
+        public Folder Folder { get; set; }
     }
     public class DriveItem {
         public string Id { get; set; }
@@ -104,12 +106,15 @@ namespace Microsoft.Graph {
             var info = Directory.Exists(path) ? new DirectoryInfo(path) : (FileSystemInfo)new FileInfo(path);
             if (!info.Exists) throw Fail("itemNotFound");
             var size = (info as FileInfo)?.Length;
+            var folder = info is DirectoryInfo ? new Folder() : null;
+            // An item shared with the user ("s:/a", not the items under it) is a remote item.
+            var remote = IsShared(id) && id.LastIndexOf('/') == 2;
             return new DriveItem {
                 Id = id,
                 Name = id == "/" ? "root" : info.Name,
-                Size = IsShared(id) ? null : size,
-                RemoteItem = IsShared(id) ? new RemoteItem { Size = size } : null,
-                Folder = info is DirectoryInfo ? new Folder() : null,
+                Size = remote ? null : size,
+                RemoteItem = remote ? new RemoteItem { Size = size, Folder = folder } : null,
+                Folder = remote ? null : folder,
                 ParentReference = id == "/" ? null : new ItemReference { Id = id.Substring(0, Math.Max(id.LastIndexOf('/'), 1)) },
                 CreatedDateTime = info.CreationTimeUtc,
                 LastModifiedDateTime = info.LastWriteTimeUtc

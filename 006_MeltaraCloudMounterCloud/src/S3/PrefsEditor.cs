@@ -25,7 +25,8 @@ namespace Meltara.CloudMounter.Cloud.S3 {
 			}
 
 			// "/" is always the first entry, so the list is never empty even when the account has
-			// no buckets.
+			// no buckets. The bucket is read before Items.Clear, which can write back through the binding.
+			string current = S3Options.Bucket;
 			Buckets.Items.Clear();
 			Buckets.Items.Add("/");
 
@@ -35,7 +36,7 @@ namespace Meltara.CloudMounter.Cloud.S3 {
 
 			// An empty list of bucket names, or a null or unlisted Bucket, both fall back to
 			// selecting "/".
-			Buckets.SelectedItem = S3Options.Bucket ?? "/";
+			Buckets.SelectedItem = current ?? "/";
 		}
 
 		public string AccessKey {

@@ -2,9 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Threading.Tasks;
@@ -33,10 +31,7 @@ public class GoogleDriveTests : IDisposable
 
 	public GoogleDriveTests()
 	{
-		var listener = new TcpListener(IPAddress.Loopback, 0);
-		listener.Start();
-		var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-		listener.Stop();
+		var port = Meltara.CloudMounter.Tests.Drive.FreePort();
 		url = $"http://127.0.0.1:{port}/";
 		Environment.SetEnvironmentVariable("XDG_DATA_HOME", temp);
 		Environment.SetEnvironmentVariable("MELTARA_GOOGLE_API_URL", url);

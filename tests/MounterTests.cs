@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -146,6 +148,16 @@ namespace Meltara.CloudMounter.Tests
 		public static string S(byte[] bytes) => Encoding.UTF8.GetString(bytes);
 
 		public static byte[] Data(int length) => Enumerable.Range(0, length).Select(i => (byte)(i * 7 + i / 256)).ToArray();
+
+		// A port of 127.0.0.1 that nothing listens on, for a server that a test starts.
+		public static int FreePort()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
 	}
 
 	// A Local connection whose uploads wait for Gate (or cancellation), as on a stalled network.

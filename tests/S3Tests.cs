@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Runtime.Serialization.Json;
 using System.Text;
@@ -25,10 +24,7 @@ public sealed class MotoServer : IDisposable
 
 	public MotoServer()
 	{
-		var listener = new TcpListener(IPAddress.Loopback, 0);
-		listener.Start();
-		var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-		listener.Stop();
+		var port = Meltara.CloudMounter.Tests.Drive.FreePort();
 		process = Process.Start(new ProcessStartInfo("python3", $"-m moto.server -H 127.0.0.1 -p {port}") { RedirectStandardOutput = true, RedirectStandardError = true });
 		process.OutputDataReceived += delegate { };
 		process.ErrorDataReceived += delegate { };

@@ -33,7 +33,11 @@ namespace Meltara.CloudMounter.Tests
 
 		public void Report(Progress value) => processed.Add(value.CurrentFile);
 
-		void Encrypt(bool names, string folder = @"\enc") => api.EncryptAsync(folder, "pw", "hint", true, names, default, this).GetAwaiter().GetResult();
+		void Encrypt(bool names, string folder = @"\enc")
+		{
+			api.EncryptAsync(folder, "pw", "hint", true, names, default, this).GetAwaiter().GetResult();
+			d.Uploaded();
+		}
 
 		string[] Stored(string folder) => Directory.GetFileSystemEntries(d.At(folder)).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal).ToArray();
 

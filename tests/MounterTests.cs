@@ -75,7 +75,7 @@ namespace Meltara.CloudMounter.Tests
 			Ops.CloseFile(path, info);
 		}
 
-		// A copy sets the end of file, then writes 4 KiB blocks in order, as Windows copies. Waits for the upload.
+		// A copy sets the end of file, then writes 4 KiB blocks in order, as Windows copies. Waits for the uploads.
 		public void Write(string path, FileMode mode, byte[] data, bool copy = false, long offset = 0, bool wait = true)
 		{
 			Assert.Equal(NtStatus.Success, Open(path, mode, FileAccess.WriteData, out var info));
@@ -84,8 +84,12 @@ namespace Meltara.CloudMounter.Tests
 			for (int at = 0, block = copy ? 4096 : data.Length; at < data.Length; at += block)
 				Assert.Equal(NtStatus.Success, Ops.WriteFile(path, data.Skip(at).Take(block).ToArray(), out _, offset + at, info));
 			Close(path, info);
-			Until(() => !wait || ((IFile)info.Context).Upload == null);
+			if (wait)
+				Uploaded();
 		}
+
+		// Waits until the saved list holds no pending upload: till then, moving an uploading file is refused.
+		public void Uploaded() => Until(() => File.ReadAllText(Path.Combine(Options.CloudOptions.GetUploadsFolder(), "uploads.json")) == "[]");
 
 		public byte[] Read(string path)
 		{

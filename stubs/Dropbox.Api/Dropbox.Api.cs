@@ -1,5 +1,5 @@
 // Stands in for the Dropbox.Api package (Dropbox's .NET SDK), which the package registry does not serve,
-// with only the members 005_MeltaraCloudMounterCloudDropbox calls. Instead of Dropbox's servers it works on
+// with only the members Meltara.CloudMounter.Cloud.Dropbox calls. Instead of Dropbox's servers it works on
 // the local folder named by the environment variable DROPBOX_STANDIN_ROOT: Dropbox paths ("" the root,
 // "/a/b") name entries under it, looked up ignoring case as Dropbox does. Any token but an empty one is
 // accepted, and the account is the local user. Sign-in has no page: GetAuthorizeUri names a file: URI

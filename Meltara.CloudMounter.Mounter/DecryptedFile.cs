@@ -91,7 +91,7 @@ namespace Meltara.CloudMounter.Mounter
 		/// Returns (bytes read from the source, bytes copied into buffer). Zero count reads
 		/// nothing, so the stream position is not advanced.
 		/// </summary>
-		private (int, int) DecryptBlock(System.IO.Stream source, byte[] buffer, int offset = 0, int count = FileBlockSize, int shift = 0)
+		private (int, int) DecryptBlock(Stream source, byte[] buffer, int offset = 0, int count = FileBlockSize, int shift = 0)
 		{
 			if (count == 0)
 				return (0, 0);
@@ -111,14 +111,14 @@ namespace Meltara.CloudMounter.Mounter
 			int shift = (int)(position % FileBlockSize);
 			using(var file = Encrypted.OpenToWrite())
 			{
-				void EncryptAndWrite(byte[] x, int @as, int by)
+				void EncryptAndWrite(byte[] data, int start, int length)
 				{
-					file.Write(crypto.Transform(new MemoryStream(x, @as, by), encrypt: true, predicate: ms => ms.ToArray()), 0, by);
+					file.Write(crypto.Transform(new MemoryStream(data, start, length), encrypt: true, predicate: ms => ms.ToArray()), 0, length);
 				}
 				// A write that starts inside a block must read, decrypt and merge that block
 				// first, then seek back so the re-encrypted block overwrites it in place.
 				file.Position = Crypto.Crypto.Align(position);
-				while (shift != 0)
+				if (shift != 0)
 				{
 					var target = new byte[FileBlockSize];
 					var length = DecryptBlock(file, target).Item1;
@@ -126,12 +126,11 @@ namespace Meltara.CloudMounter.Mounter
 					var copy = Math.Min(count, FileBlockSize - shift);
 					// Keeps the existing block length when the new data ends before the old
 					// content does, else the block ends where the new data ends.
-					var encryptedOffset = Math.Max(length, shift + copy);
+					var blockLength = Math.Max(length, shift + copy);
 					Array.Copy(buffer, 0, target, shift, copy);
-					EncryptAndWrite(target, 0, encryptedOffset);
+					EncryptAndWrite(target, 0, blockLength);
 					offset += copy;
 					count -= copy;
-					break;
 				}
 				while (count > FileBlockSize)
 				{

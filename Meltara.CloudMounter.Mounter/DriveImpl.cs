@@ -27,11 +27,11 @@ namespace Meltara.CloudMounter.Mounter
 		readonly string downloadsFolder;
 		IDictionary<string, FolderEncryption> encryptions = new ConcurrentDictionary<string, FolderEncryption>();
 		readonly ILog logger;
-		readonly Meltara.CloudMounter.Cloud.ICloudConnection cloud;
+		readonly ICloudConnection cloud;
 		Dictionary<Upload, IFile> pendingUploads = new Dictionary<Upload, IFile>();
 
-		Cached<Meltara.CloudMounter.Cloud.DriveInfo> driveInfo;
-		Cached<Meltara.CloudMounter.Cloud.Directory> rootDirectory;
+		Cached<DriveInfo> driveInfo;
+		Cached<Directory> rootDirectory;
 		Cache<DirectoryContent> directoryContentCache;
 		FileCache cachedFiles;
 
@@ -94,9 +94,9 @@ namespace Meltara.CloudMounter.Mounter
 
 		public async Task EncryptAsync(string folder, string password, string hint, bool encryptFiles, bool encryptNames, CancellationToken cancellationToken, IProgress<Crypto.Progress> contentEncryptionProgress)
 		{
-			var crypto = new global::Meltara.CloudMounter.Mounter.Crypto.Crypto(password);
+			var crypto = new Crypto.Crypto(password);
 
-			Cloud.File DetectRecFile(string directory)
+			Cloud.File FindEncryptionFileInTree(string directory)
 			{
 				var files = GetDirectoryContentForPath(directory);
 				if (files.EncryptionFile != null)
@@ -104,7 +104,7 @@ namespace Meltara.CloudMounter.Mounter
 					return files.EncryptionFile;
 				}
 
-				return files.GetAll().OfType<Directory>().Select(e => DetectRecFile(DrivePath.Combine(directory, e.GetName()))).Where(e => e != null).FirstOrDefault();
+				return files.GetAll().OfType<Directory>().Select(e => FindEncryptionFileInTree(DrivePath.Combine(directory, e.GetName()))).Where(e => e != null).FirstOrDefault();
 			}
 
 			var encryption = new FolderEncryption {
@@ -114,7 +114,7 @@ namespace Meltara.CloudMounter.Mounter
 
 			// An encryption file anywhere in this folder or below means part of the tree is
 			// already encrypted, so nested encryption is refused.
-			if (DetectRecFile(folder) != null)
+			if (FindEncryptionFileInTree(folder) != null)
 				throw new InvalidPasswordException();
 			if (encryptFiles)
 				await ConvertAsync(folder, contentEncryptionProgress, name => encryptNames ? Crypto_Helpers.EncodeName(crypto, name.stem + name.ext) + ".mountencr2" : null, name => {
@@ -128,7 +128,7 @@ namespace Meltara.CloudMounter.Mounter
 			// conversion does not leave the folder marked as encrypted.
 			using (var signature = crypto.MakeSignature(hint, encryptNames))
 			{
-				await cloud.NewFileAsync(ResolveDirectory(folder), ".CMEncrypted", signature).ConfigureAwait(false);
+				await cloud.NewFileAsync(ResolveDirectory(folder), DirectoryContent.ENCRYPTED_FILE_NAME, signature).ConfigureAwait(false);
 			}
 
 			// Registering the encryption leaves the folder unlocked for this session.
@@ -137,7 +137,7 @@ namespace Meltara.CloudMounter.Mounter
 
 		public async Task DecryptAsync(string folder, string password, CancellationToken cancellationToken, IProgress<Crypto.Progress> contentDecryptionProgress = null)
 		{
-			var decryptCrypto = new global::Meltara.CloudMounter.Mounter.Crypto.Crypto(password);
+			var decryptCrypto = new Crypto.Crypto(password);
 			var existingEncryption = GetDirectoryContentForPath(folder).EncryptionFile;
 			if (existingEncryption == null)
 				throw new InvalidPasswordException();
@@ -145,8 +145,8 @@ namespace Meltara.CloudMounter.Mounter
 			await ConvertAsync(folder, contentDecryptionProgress,
 				name =>
 				{
-					//" This might not work if the directory name ends with ".mountencr2",
-					//" but file can still be successfully decrypted if it ends with ".mountencr".
+					// This might not work if the directory name ends with ".mountencr2",
+					// but file can still be successfully decrypted if it ends with ".mountencr".
 					return name.ext == ".mountencr2"
 						? Crypto_Helpers.DecodeName(decryptCrypto, name.stem)
 						: null;
@@ -176,7 +176,7 @@ namespace Meltara.CloudMounter.Mounter
 			encryptions.Remove(folder);
 		}
 
-		IFile ConvertFile(Cloud.File sourceMeta, global::Meltara.CloudMounter.Mounter.Crypto.Crypto sourceCrypto, Cloud.File destMeta, global::Meltara.CloudMounter.Mounter.Crypto.Crypto destCrypto, CancellationToken cancellationToken)
+		IFile ConvertFile(Cloud.File sourceMeta, Crypto.Crypto sourceCrypto, Cloud.File destMeta, Crypto.Crypto destCrypto, CancellationToken cancellationToken)
 		{
 			var sourceFile = cachedFiles.Download(sourceCrypto, sourceMeta, cloud, cancellationToken);
 			var destFile = cachedFiles.CreateEmptyFileDetached(destCrypto, destMeta);
@@ -290,7 +290,7 @@ namespace Meltara.CloudMounter.Mounter
 			}
 			catch (Exception e)
 			{
-				logger.Warn(e is System.Threading.Tasks.TaskCanceledException ? "encrypt or decrypt cancelled." : "encrypt or decrypt failed", e);
+				logger.Warn(e is TaskCanceledException ? "encrypt or decrypt cancelled." : "encrypt or decrypt failed", e);
 				Rollback();
 				throw;
 			}
@@ -377,7 +377,7 @@ namespace Meltara.CloudMounter.Mounter
 				logger?.Warn($"Encryption metadata for '{folder}' are broken!");
 		}
 
-		bool AreFilenamesEncrypted(string folder, global::Meltara.CloudMounter.Mounter.Crypto.Crypto crypto)
+		bool AreFilenamesEncrypted(string folder, Crypto.Crypto crypto)
 		{
 			using (var mem = new MemoryStream())
 			{
@@ -390,7 +390,7 @@ namespace Meltara.CloudMounter.Mounter
 
 		public void Unlock(string folder, string password)
 		{
-			var crypto = new global::Meltara.CloudMounter.Mounter.Crypto.Crypto(password);
+			var crypto = new Crypto.Crypto(password);
 			lock (directoryContentCache)
 			{
 				// Whether names are hidden is read back from the signature file, since the
@@ -506,7 +506,7 @@ namespace Meltara.CloudMounter.Mounter
 			// The root can never be deleted, reported as not empty.
 			if (path == @"\")
 			{
-				throw new OperationException { error = DokanNet.NtStatus.DirectoryNotEmpty };
+				throw new OperationException { error = NtStatus.DirectoryNotEmpty };
 			}
 
 			var content = GetDirectoryContent(path);
@@ -516,7 +516,7 @@ namespace Meltara.CloudMounter.Mounter
 			// Only empty directories are deleted.
 			if (content.Any())
 			{
-				throw new OperationException { error = DokanNet.NtStatus.DirectoryNotEmpty };
+				throw new OperationException { error = NtStatus.DirectoryNotEmpty };
 			}
 
 			DeleteEntry(path, ResolveDirectory(path));
@@ -555,7 +555,7 @@ namespace Meltara.CloudMounter.Mounter
 			}
 		}
 
-		public DriveImpl(Meltara.CloudMounter.Cloud.ICloudConnection cloud, TaskCompletionSource<DriveImpl> mountCompleted, TaskCompletionSource<bool> unmountCompleted, Uploads deprecatedUploads = null)
+		public DriveImpl(ICloudConnection cloud, TaskCompletionSource<DriveImpl> mountCompleted, TaskCompletionSource<bool> unmountCompleted, Uploads deprecatedUploads = null)
 		{
 			this.downloadsFolder = cloud.BasicOptions.GetDownloadsFolder();
 			this.uploadsFolder = cloud.BasicOptions.GetUploadsFolder();
@@ -589,8 +589,8 @@ namespace Meltara.CloudMounter.Mounter
 				SaveUploads();
 			}
 
-			this.driveInfo = new Cached<Meltara.CloudMounter.Cloud.DriveInfo>(TimeSpan.FromSeconds(45), cloud.GetDrive);
-			this.rootDirectory = new Cached<Meltara.CloudMounter.Cloud.Directory>(TimeSpan.FromHours(1), cloud.GetRootDirectory);
+			this.driveInfo = new Cached<DriveInfo>(TimeSpan.FromSeconds(45), cloud.GetDrive);
+			this.rootDirectory = new Cached<Directory>(TimeSpan.FromHours(1), cloud.GetRootDirectory);
 			this.directoryContentCache = new Cache<DirectoryContent>(cloud.BasicOptions.TTL);
 		}
 
@@ -624,7 +624,7 @@ namespace Meltara.CloudMounter.Mounter
 			return driveInfo.Get();
 		}
 
-		//" Called when last handle to file is closed.
+		// Called when last handle to file is closed.
 		public void CloseFile(string path, DokanFileInfo info)
 		{
 			var file = info.GetFile();
@@ -705,7 +705,7 @@ namespace Meltara.CloudMounter.Mounter
 				});
 		}
 
-		//" Find encryption profile through path
+		// Find encryption profile through path
 		FolderEncryption? GetEncryption(string path)
 		{
 			// The nearest registered ancestor wins, so nested paths inherit the encryption of the
@@ -721,7 +721,7 @@ namespace Meltara.CloudMounter.Mounter
 			return null;
 		}
 
-		//" Find file that describes wether folder is encrypted or not
+		// Find file that describes whether a folder is encrypted or not
 		Cloud.File GetEncryptionFile(string path)
 		{
 			lock (directoryContentCache)
@@ -784,11 +784,10 @@ namespace Meltara.CloudMounter.Mounter
 			var metaObject = ResolveMeta(path);
 			if (metaObject == null)
 			{
-				throw new OperationException { error = DokanNet.NtStatus.ObjectNameNotFound };
+				throw new OperationException { error = NtStatus.ObjectNameNotFound };
 			}
 
-			var entry = metaObject;
-			return GetEntryInfo(entry);
+			return GetEntryInfo(metaObject);
 		}
 
 		public void Mounted()
@@ -888,13 +887,13 @@ namespace Meltara.CloudMounter.Mounter
 				directoryContentCache.Get(newDirectoryPath)?.Add(newEntry);
 			}
 
-			return DokanNet.NtStatus.Success;
+			return NtStatus.Success;
 		}
 
 		NtStatus WarnNotImplemented([CallerMemberName] string name = "")
 		{
 			logger?.Warn($"{name} not implemented");
-			return DokanNet.NtStatus.Success;
+			return NtStatus.Success;
 		}
 
 		public void Unmounted()
@@ -958,26 +957,26 @@ namespace Meltara.CloudMounter.Mounter
 
 			// Directories are created directly in the cloud; files also get an empty local cache
 			// entry set as the handle context.
-			var something = info.IsDirectory
+			var created = info.IsDirectory
 				? (entry: (Entry)cloud.MakeDir(parentDir, newName), type: "folder")
 				: (entry: CreateFile(), type: "file");
 
-			logger.Info($"New {something.type} {something.entry} created for {path}");
+			logger.Info($"New {created.type} {created.entry} created for {path}");
 
 			if (localName != null)
 			{
-				something.entry.LocalName = Entry.Name.Split(localName);
+				created.entry.LocalName = Entry.Name.Split(localName);
 			}
 
 			// Only an already cached parent listing is updated; otherwise it is loaded fresh
 			// later.
 			lock (directoryContentCache)
 			{
-				var entry = directoryContentCache.Get(directoryPath);
-				entry?.Add(something.entry);
+				var parent = directoryContentCache.Get(directoryPath);
+				parent?.Add(created.entry);
 			}
 
-			return DokanNet.NtStatus.Success;
+			return NtStatus.Success;
 
 			Entry CreateFile()
 			{
@@ -1002,8 +1001,8 @@ namespace Meltara.CloudMounter.Mounter
 			// when the handle closes.
 			if (access.HasFlag(DokanNet.FileAccess.WriteData))
 			{
-				//" Means that file is open for writing. We need to download it first
-				//" Write operation will upload it.
+				// Means that file is open for writing. We need to download it first
+				// Write operation will upload it.
 				lock (cachedFiles)
 					info.Context = cachedFiles.Download(encryption?.crypto, fileMeta, cloud, CancellationToken.None);
 
@@ -1012,8 +1011,8 @@ namespace Meltara.CloudMounter.Mounter
 			}
 			else if (access.HasFlag(DokanNet.FileAccess.ReadData))
 			{
-				//" Means that the file is open for reading.
-				//" Two options here: check if it's cached -> use cached file otherwise download it
+				// Means that the file is open for reading.
+				// Two options here: check if it's cached -> use cached file otherwise download it
 				info.Context = cachedFiles.Download(encryption?.crypto, fileMeta, cloud, CancellationToken.None, downloadsFolder);
 
 				logger.Info($"Open {path} for reading: {info.Context}");
@@ -1032,11 +1031,11 @@ namespace Meltara.CloudMounter.Mounter
 			}
 			else if (access.HasFlag(DokanNet.FileAccess.ReadAttributes))
 			{
-				//" I don't think we should do anything in this case            
+				// I don't think we should do anything in this case
 				return NtStatus.Success;
 			}
-			//" Windows 7 - Search indexer is opening file for reading attributes and never closes it.
-			//" Lets return something that allows file access and prevent resource leak.
+			// Windows 7 - Search indexer is opening file for reading attributes and never closes it.
+			// Lets return something that allows file access and prevent resource leak.
 			else if (access.HasFlag(DokanNet.FileAccess.ReadPermissions))
 			{
 				return NtStatus.Success;
@@ -1047,13 +1046,12 @@ namespace Meltara.CloudMounter.Mounter
 
 		private NtStatus Truncate(string path, DokanFileInfo info, Cloud.File fileMeta)
 		{
-			Cloud.File metaResult = null;
 			lock (cachedFiles)
 			{
 				info.Context = cachedFiles.Truncate(GetEncryption(path)?.crypto, fileMeta, cloud);
 			}
-			logger.Info($"Truncated file {path}: {metaResult}");
-			return DokanNet.NtStatus.Success;
+			logger.Info($"Truncated file {path}");
+			return NtStatus.Success;
 		}
 	}
 }

@@ -7,22 +7,22 @@ namespace Meltara.CloudMounter.Mounter
 {
 	internal static class Entry_ToDokanFile
 	{
-		public static FileInformation ToDokanFile(this Entry info)
+		public static FileInformation ToDokanFile(this Entry entry)
 		{
 			var dummyDate = DateTime.Today;
 			var attributes =
-				(info.IsReadOnly() ? FileAttributes.ReadOnly : 0) |
-				(info is Cloud.Directory ? FileAttributes.Directory :
-				info is Cloud.File ? FileAttributes.NotContentIndexed : 0);
+				(entry.IsReadOnly() ? FileAttributes.ReadOnly : 0) |
+				(entry is Cloud.Directory ? FileAttributes.Directory :
+				entry is Cloud.File ? FileAttributes.NotContentIndexed : 0);
 
 			return new FileInformation
 			{
-				FileName = info.GetName(),
-				Length = info.GetFileSize(),
+				FileName = entry.GetName(),
+				Length = entry.GetFileSize(),
 				Attributes = attributes,
-				CreationTime = info.Created ?? dummyDate,
-				LastWriteTime = info.Modified ?? dummyDate,
-				LastAccessTime = info.Modified ?? dummyDate
+				CreationTime = entry.Created ?? dummyDate,
+				LastWriteTime = entry.Modified ?? dummyDate,
+				LastAccessTime = entry.Modified ?? dummyDate
 			};
 		}
 	}

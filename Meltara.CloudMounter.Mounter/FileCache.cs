@@ -172,7 +172,6 @@ namespace Meltara.CloudMounter.Mounter
 		
 		IFile Decrypt(Crypto.Crypto crypto, IFile file, bool modified = false)
 		{
-			MakeLocalPath();
 			return new DecryptedFile(crypto, file as Mounter.File);
 		}
 		
@@ -210,8 +209,8 @@ namespace Meltara.CloudMounter.Mounter
 			// attached.
 			foreach (var file in detach)
 				files.Remove(file.Id);
-			foreach (var attacher in attach)
-				Put(attacher.Meta, attacher);
+			foreach (var file in attach)
+				Put(file.Meta, file);
 		}
 	}
 	

@@ -86,17 +86,13 @@ namespace Meltara.CloudMounter.Mounter
         /// </summary>
         public NtStatus Add(Trace trace)
         {
-            void Impl()
-            {
-                var str = trace.ToString();
+            var str = trace.ToString();
 
-                if(trace.result.Exception != null)
-                    logger.Warn(str, trace.result.Exception);
-                else
-                    logger.Logger.Log(null, trace.level, str, null);
-            }
+            if(trace.result.Exception != null)
+                logger.Warn(str, trace.result.Exception);
+            else
+                logger.Logger.Log(null, trace.level, str, null);
 
-            Impl();
             return trace.result.Status;
         }
     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Threading;
 using Dropbox.Api;
@@ -35,9 +36,8 @@ namespace Meltara.CloudMounter.Cloud.Dropbox
       IEnumerable<IEnumerable<Metadata>> GetPages()
       {
         ListFolderResult result = Execute(dropbox.Files.ListFolderAsync(parent.Id));
-        var meta = result.Entries;
 
-        yield return meta;
+        yield return result.Entries;
 
         // Each continuation uses the cursor from the previous page; stopping enumeration early
         // leaves remaining pages unfetched.
@@ -45,8 +45,7 @@ namespace Meltara.CloudMounter.Cloud.Dropbox
         {
           result = Execute(dropbox.Files.ListFolderContinueAsync(result.Cursor));
 
-          meta = result.Entries;
-          yield return meta;
+          yield return result.Entries;
         }
       }
 
@@ -56,23 +55,23 @@ namespace Meltara.CloudMounter.Cloud.Dropbox
 
     public DriveInfo GetDrive()
     {
-      SpaceUsage us = Execute(dropbox.Users.GetSpaceUsageAsync());
+      SpaceUsage usage = Execute(dropbox.Users.GetSpaceUsageAsync());
       // allocated could be null
-      var info = us.Allocation;
+      var allocation = usage.Allocation;
       // Individual and team accounts report allocation differently; if neither form is present the
       // limit stays null.
-      ulong? allocated = info.AsIndividual?.Value.Allocated ?? info.AsTeam?.Value.Allocated;
+      ulong? allocated = allocation.AsIndividual?.Value.Allocated ?? allocation.AsTeam?.Value.Allocated;
 
       // Also caches the result in the options so the stored drive space follows every query.
-      return Options.UpdateDriveSpace(new DriveInfo((long)us.Used, null, (long?)allocated));
+      return Options.UpdateDriveSpace(new DriveInfo((long)usage.Used, null, (long?)allocated));
     }
 
     public async Task GetFileContentAsync(File file, Stream content, CancellationToken cancellationToken)
     {
-      using var meta = await ExecuteAsync(dropbox.Files.DownloadAsync(file.Id));
+      using var response = await ExecuteAsync(dropbox.Files.DownloadAsync(file.Id));
       // The download response is awaited first, then its body stream is copied into the caller's
       // stream.
-      await ExecuteAsync(Stream_CopyToAsync.CopyToAsync(meta.GetContentAsStreamAsync(), content, cancellationToken));
+      await ExecuteAsync(response.GetContentAsStreamAsync().CopyToAsync(content, cancellationToken));
     }
 
     public async Task SetFileContentAsync(File file, Stream content, CancellationToken cancellationToken)
@@ -101,16 +100,16 @@ namespace Meltara.CloudMounter.Cloud.Dropbox
     public File NewFile(Directory parent, string name)
     {
       // Creates the file with empty content; Stream.Null supplies zero bytes.
-      var pa = Execute(dropbox.Files.UploadAsync(parent.MakePath(name), body: System.IO.Stream.Null));
+      var metadata = Execute(dropbox.Files.UploadAsync(parent.MakePath(name), body: Stream.Null));
 
-      return pa.ToFile();
+      return metadata.ToFile();
     }
 
     public async Task<File> NewFileAsync(Directory parent, string name, Stream content, CancellationToken cancellationToken = default)
     {
       // Unlike the other calls this upload is awaited directly, without the exception filter.
-      var path = await dropbox.Files.UploadAsync(parent.MakePath(name), body: content).ConfigureAwait(false);
-      return path.ToFile();
+      var metadata = await dropbox.Files.UploadAsync(parent.MakePath(name), body: content).ConfigureAwait(false);
+      return metadata.ToFile();
     }
 
     public void Remove(Entry source)
@@ -123,10 +122,9 @@ namespace Meltara.CloudMounter.Cloud.Dropbox
       dropbox?.Dispose();
     }
 
-    public Entry Get(string Id)
+    public Entry Get(string id)
     {
-      var ent = Execute(dropbox.Files.GetMetadataAsync(Id));
-      return ent.ToEntry();
+      return Execute(dropbox.Files.GetMetadataAsync(id)).ToEntry();
     }
 
     #endregion
@@ -138,13 +136,13 @@ namespace Meltara.CloudMounter.Cloud.Dropbox
     /// <summary>
     /// Synchronous wrappers block on the task; Result and Wait wrap failures in AggregateException.
     /// </summary>
-    private T Execute<T>(Task<T> t) => Task_FilterException.FilterException(t, CheckException).Result;
-    private void Execute(Task t) => Task_FilterException.FilterException(t, CheckException).Wait();
+    private T Execute<T>(Task<T> t) => t.FilterException(CheckException).Result;
+    private void Execute(Task t) => t.FilterException(CheckException).Wait();
     /// <summary>
     /// ConfigureAwait(false) keeps continuations off the caller's synchronization context.
     /// </summary>
-    private System.Runtime.CompilerServices.ConfiguredTaskAwaitable<T> ExecuteAsync<T>(Task<T> t) => Task_FilterException.FilterException(t, CheckException).ConfigureAwait(false);
-    private System.Runtime.CompilerServices.ConfiguredTaskAwaitable ExecuteAsync(Task t) => Task_FilterException.FilterException(t, CheckException).ConfigureAwait(false);
+    private ConfiguredTaskAwaitable<T> ExecuteAsync<T>(Task<T> t) => t.FilterException(CheckException).ConfigureAwait(false);
+    private ConfiguredTaskAwaitable ExecuteAsync(Task t) => t.FilterException(CheckException).ConfigureAwait(false);
     #endregion Misc
 
     public bool IsMoveSafe(Entry source, IEnumerable<string> uploadingFiles) => true;

@@ -13,8 +13,8 @@ namespace Meltara.CloudMounter.Cloud.Dropbox
     /// Both constructors funnel through here so the temporary flag is set from the same parse that
     /// produced the stored name.
     /// </summary>
-    DropboxFile(string id, (Name path, bool isTemp) pair, long size)
-      : base(id, pair.path, size)
+    DropboxFile(string id, (Name name, bool isTemp) pair, long size)
+      : base(id, pair.name, size)
     {
       isTemporary = pair.isTemp;
     }
@@ -41,7 +41,7 @@ namespace Meltara.CloudMounter.Cloud.Dropbox
     /// A name like "~abc.CMTemp" becomes "~abc" with extension ".tmp" and is flagged temporary;
     /// anything else is split normally.
     /// </summary>
-    static (Name id, bool isTemp) ParseName(string name)
+    static (Name name, bool isTemp) ParseName(string name)
     {
       if (!RemoveTempExt(ref name, EXT_CMTemp))
         return (Name.Split(name), false);

@@ -111,14 +111,14 @@ namespace Meltara.CloudMounter.Cloud.Dropbox
     class Authenticator : RedirectingAuthenticationBase<OAuth2Response>
     {
       protected override Uri AuthorizingUri
-        => DropboxOAuth2Helper.GetAuthorizeUri(OAuthResponseType.Token, APP_KEY, RedirectUriString, state: exprectedState);
+        => DropboxOAuth2Helper.GetAuthorizeUri(OAuthResponseType.Token, APP_KEY, RedirectUriString, state: expectedState);
 
       protected override string RedirectUriString { get; } = APP_REDIRECT_URI;
 
       /// <summary>
       /// We generate a random string and validate against this after the auth token is returned to us
       /// </summary>
-      readonly string exprectedState = Guid.NewGuid().ToString("N");
+      readonly string expectedState = Guid.NewGuid().ToString("N");
 
       /// <summary>
       /// Returning true with a null value signals cancellation; returning false rejects the
@@ -138,7 +138,7 @@ namespace Meltara.CloudMounter.Cloud.Dropbox
         }
 
         // check if there was a CSRF issue
-        if (value.State == exprectedState)
+        if (value.State == expectedState)
           return true;
 
         value = null;

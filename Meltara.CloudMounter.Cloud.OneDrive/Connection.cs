@@ -94,7 +94,7 @@ namespace Meltara.CloudMounter.Cloud.OneDrive {
             }
         }
         public DriveInfo GetDrive() => Execute(client.Me.Drive.Request().GetAsync()).Quota.ToDriveInfo();
-        public Directory GetRootDirectory() => Execute((client.Me.Drive.Root).Request().GetAsync()).ToDirectory();
+        public Directory GetRootDirectory() => Execute(client.Me.Drive.Root.Request().GetAsync()).ToDirectory();
         public Directory MakeDir(Directory parent, string name) {
             var children = GetMeta(parent).Children.Request();
             var folder = new DriveItem { Name = name, Folder = new Folder() }; /* The "new Folder()" is needed to denote that this item is a folder. */
@@ -106,11 +106,11 @@ namespace Meltara.CloudMounter.Cloud.OneDrive {
         /// </summary>
         public Entry Move(Entry source, Directory destination, string name, IEnumerable<string> uploads, IFileCache fileCache) {
             var target = GetMeta(source).Request();
-            var drive = new DriveItem {
+            var item = new DriveItem {
                 Name = name,
                 ParentReference = destination.ToRef()
             };
-            return Execute(target.UpdateAsync(drive)).ToEntry();
+            return Execute(target.UpdateAsync(item)).ToEntry();
         }
         public File NewFile(Directory parent, string name) {
             var metafile = GetMeta(parent).ItemWithPath(name);

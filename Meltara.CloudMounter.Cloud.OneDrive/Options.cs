@@ -109,7 +109,6 @@ namespace Meltara.CloudMounter.Cloud.OneDrive {
             if (user == null) {
                 var authResult = await App.Value.AcquireTokenAsync(Scopes);
                 user = authResult.User;
-                var _ = user.Identifier;
                 // Id is adopted only when none is stored yet.
                 if (Id == null) Id = user.Identifier;
                 else if (Id != user.Identifier) throw new Error.Auth.UserMismatch() { options = this };
@@ -117,8 +116,7 @@ namespace Meltara.CloudMounter.Cloud.OneDrive {
             
             // Each request gets a token silently through the cache, and UpdateToken keeps the
             // newest one on these options.
-            var client0 = ConnectClient( async () => UpdateToken(await App.Value.AcquireTokenSilentAsync(Scopes, user)) );
-            return new Connection(client0, this);
+            return new Connection(ConnectClient( async () => UpdateToken(await App.Value.AcquireTokenSilentAsync(Scopes, user)) ), this);
         }
 
         /// <summary>

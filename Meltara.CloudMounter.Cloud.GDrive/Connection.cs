@@ -161,7 +161,7 @@ namespace Meltara.CloudMounter.Cloud.GDrive
 
 				timeout += rnd.Next(timeout);
 			}
-			throw new System.InvalidOperationException();
+			throw new InvalidOperationException();
 		}
 
 		public async Task SetFileContentAsync(File file, Stream content, CancellationToken cancellationToken)
@@ -218,7 +218,7 @@ namespace Meltara.CloudMounter.Cloud.GDrive
 
 				timeout += rnd.Next(timeout);
 			}
-			throw new System.InvalidOperationException();
+			throw new InvalidOperationException();
 		}
 
 		public IEnumerable<Entry> GetChildren(Directory parent)
@@ -322,8 +322,7 @@ namespace Meltara.CloudMounter.Cloud.GDrive
 
 			// The file size is carried over from the source, since the update response does not
 			// request size.
-			var entry = Execute(updateReq).ToEntry(source.GetFileSize());
-			return entry;
+			return Execute(updateReq).ToEntry(source.GetFileSize());
 
 		}
 
@@ -414,7 +413,7 @@ namespace Meltara.CloudMounter.Cloud.GDrive
 				timeout += rnd.Next(timeout);
 			}
 			// Reached when retries ran out because the delay exceeded 15000 ms.
-			throw new System.InvalidOperationException();
+			throw new InvalidOperationException();
 		}
 
 		public bool IsMoveSafe(Entry source, IEnumerable<string> uploadingFiles)

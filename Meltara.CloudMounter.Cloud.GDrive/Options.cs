@@ -89,9 +89,9 @@ namespace Meltara.CloudMounter.Cloud.GDrive
 		{
 			// Sign-in and user lookup happen only once per options object; later connections reuse
 			// the stored initializer.
-			var credentials = await AuthAsync();
+			var clientInitializer = await AuthAsync();
 
-			var driveService = new GoogleDriveService(credentials);
+			var driveService = new GoogleDriveService(clientInitializer);
 
 			return new Connection(driveService, this);
 		}
@@ -103,7 +103,7 @@ namespace Meltara.CloudMounter.Cloud.GDrive
 				return initializer;
 			}
 
-			Google.Apis.Auth.OAuth2.UserCredential credentials;
+			UserCredential credentials;
 			try
 			{ 
 				credentials = await GoogleWebAuthorizationBroker.AuthorizeAsync(new ClientSecrets

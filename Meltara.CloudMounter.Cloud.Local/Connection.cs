@@ -157,7 +157,7 @@ namespace Meltara.CloudMounter.Cloud.Local
 			}
 			throw new ArgumentException();
 		}
-		internal static FileInfo       ToInfo(this File @file) => new FileInfo     (@file.Id);
+		internal static FileInfo       ToInfo(this File file) => new FileInfo     (file.Id);
 		internal static DirectoryInfo  ToInfo(this Cloud.Directory dir ) => new DirectoryInfo(dir .Id);
 	}
 

@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using Meltara.CloudMounter.Cloud;
 
 namespace Meltara.CloudMounter.Cloud.S3 {
-	public partial class PrefsEditor: global::Meltara.CloudMounter.Cloud.PrefsEditor {
+	public partial class PrefsEditor: Cloud.PrefsEditor {
 		public PrefsEditor(IPreferences preferences): base(preferences) {
 			InitializeComponent();
 			SecretKeyBox.Password = S3Options.SecretKey;
@@ -30,8 +30,8 @@ namespace Meltara.CloudMounter.Cloud.S3 {
 			Buckets.Items.Clear();
 			Buckets.Items.Add("/");
 
-			foreach(string i in S3Options.Buckets) {
-				Buckets.Items.Add(i);
+			foreach(string bucket in S3Options.Buckets) {
+				Buckets.Items.Add(bucket);
 			}
 
 			// An empty list of bucket names, or a null or unlisted Bucket, both fall back to
@@ -112,8 +112,8 @@ namespace Meltara.CloudMounter.Cloud.S3 {
 			Buckets.Items.Clear();
 			Buckets.Items.Add("/");
 
-			foreach(string i in S3Options.Buckets) {
-				Buckets.Items.Add(i);
+			foreach(string bucket in S3Options.Buckets) {
+				Buckets.Items.Add(bucket);
 			}
 
 			Buckets.SelectedItem = current;

@@ -6,7 +6,7 @@ using Meltara.CloudMounter.Cloud.S3;
 namespace Meltara.CloudMounter.Cloud.Wasabi {
 	[DataContract(Name = "wasabi")]
 	public sealed class WasabiOptions : Options {
-		public const string KIND = "wasabi";
+		public new const string KIND = "wasabi";
 
 		/// <summary>
 		/// Reports this provider's kind and display name, and creates fresh options for it.
@@ -27,7 +27,7 @@ namespace Meltara.CloudMounter.Cloud.Wasabi {
 			}
 		}
 
-		public static readonly ICloud CLOUD = new CloudImpl();
+		public static new readonly ICloud CLOUD = new CloudImpl();
 
 		public override ICloud GetCloud() {
 			return CLOUD;

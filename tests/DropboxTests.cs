@@ -91,7 +91,7 @@ public class DropboxTests : IDisposable
 	}
 
 	[Fact]
-	public async Task ConnectionDoesTheFolderJobs()
+	public async Task ConnectionListsWritesReadsMovesAndRemoves()
 	{
 		using var cloud = Connect();
 		var top = cloud.GetRootDirectory();

@@ -76,7 +76,7 @@ public class GoogleDriveTests : IDisposable
 	}
 
 	[Fact]
-	public async Task ConnectionDoesTheFolderJobs()
+	public async Task ConnectionListsWritesReadsMovesAndRemoves()
 	{
 		using var cloud = await Connect();
 		var root = cloud.GetRootDirectory();

@@ -39,7 +39,7 @@ public class LocalTests : IDisposable
 	}
 
 	[Fact]
-	public void ConnectionDoesTheFolderJobs()
+	public void ConnectionListsWritesReadsMovesAndRemoves()
 	{
 		System.IO.File.WriteAllText(Path.Combine(root, "old.txt"), "old");
 		using var cloud = Connect();

@@ -94,7 +94,7 @@ public class S3Tests : IClassFixture<MotoServer>
 	}
 
 	[Fact]
-	public async Task BucketRootDoesTheFolderJobs()
+	public async Task BucketRootListsWritesReadsMovesAndRemoves()
 	{
 		using (var all = Connect(null))
 			all.MakeDir(all.GetRootDirectory(), "work");

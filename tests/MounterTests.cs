@@ -88,8 +88,11 @@ namespace Meltara.CloudMounter.Tests
 				Uploaded();
 		}
 
+		// The pending uploads that the drive saved last.
+		public string Pending() => File.ReadAllText(Path.Combine(Options.CloudOptions.GetUploadsFolder(), "uploads.json"));
+
 		// Waits until the saved list holds no pending upload: till then, moving an uploading file is refused.
-		public void Uploaded() => Until(() => File.ReadAllText(Path.Combine(Options.CloudOptions.GetUploadsFolder(), "uploads.json")) == "[]");
+		public void Uploaded() => Until(() => Pending() == "[]");
 
 		public byte[] Read(string path)
 		{
@@ -295,7 +298,7 @@ namespace Meltara.CloudMounter.Tests
 			var held = new Held(Drive.Local(d.Folder));
 			d.Mount(held).Write(@"\f.txt", FileMode.Open, Drive.B("newer"), wait: false);
 			d.Dispose();
-			Assert.Contains("f.txt", File.ReadAllText(Path.Combine(held.GetUploadsFolder(), "uploads.json")));
+			Assert.Contains("f.txt", d.Pending());
 			Assert.Equal("old", File.ReadAllText(d.At("f.txt")));
 			held.Gate.SetResult();
 			d.Mount();
